@@ -312,8 +312,8 @@ namespace DXGraphics
                 // load.
                 if (file == null)
                 {
-                    file = File.OpenText(Application.StartupPath + "\\assets\\sfx\\audio.txt");
-                    sfxLoader = new ResourceLoader(@"Assets\SFX\SFX.resources");
+                    file = File.OpenText(Path.Combine(Application.StartupPath, "assets", "sfx", "audio.txt"));
+                    sfxLoader = new ResourceLoader(Path.Combine("Assets", "SFX", "SFX.resources"));
                 }
 
                 if (file == null) { return; }
@@ -582,7 +582,7 @@ namespace DXGraphics
                     // The dictionary key stays the bare lower-case name; only the load path gets
                     // the folder prefix.
                     string lowerfilename = filename;
-                    filename = Application.StartupPath + @"\Assets\SFX\" + filename;
+                    filename = Path.Combine(Application.StartupPath, "Assets", "SFX", filename);
                     Audio.SFX_DATA sfx = new SFX_DATA();
                     sfx.soundType = -1;
                     sfx.defaultVolume = 1.0f;
@@ -1005,7 +1005,7 @@ namespace DXGraphics
             
             string sourceImageFilename = uvLoader.loadUVData(filename);
             string directoryname = Path.GetDirectoryName(filename);
-            System.Drawing.Bitmap sourceImage = (System.Drawing.Bitmap)System.Drawing.Image.FromFile(directoryname + @"\" + sourceImageFilename);
+            System.Drawing.Bitmap sourceImage = (System.Drawing.Bitmap)System.Drawing.Image.FromFile(Path.Combine(directoryname, sourceImageFilename));
 
             System.Drawing.Graphics sourceImageGraphics = System.Drawing.Graphics.FromImage(sourceImage);
 

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using SlimDX;
 using SlimDX.Direct3D9;
+using Font = SlimDX.Direct3D9.Font;
 namespace DXGraphics
 {
     public class DXFont

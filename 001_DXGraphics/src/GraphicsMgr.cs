@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 
 using SlimDX;
 using SlimDX.Direct3D9;
-using SlimDX.Windows;
 
 using CommonTypes;
 
@@ -1001,7 +1000,7 @@ namespace DXGraphics
             if (imageFilename.Length > 0)
             {
                 // DX Texture
-                imageFilename = Application.StartupPath + "\\assets\\" + imageFilename;
+                imageFilename = Path.Combine(Application.StartupPath, "assets", imageFilename);
 
                 String sFilename = imageFilename;
                 

@@ -5,7 +5,6 @@ using System.Drawing;
 using SlimDX;
 using SlimDX.Direct3D9;
 
-using DiamondFont;
 
 namespace DXGraphics
 {

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 
 using SlimDX;
 using SlimDX.Direct3D9;
-using SlimDX.Windows;
 
 
 

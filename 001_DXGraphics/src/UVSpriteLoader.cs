@@ -7,7 +7,6 @@ using System.Windows.Forms;
 
 using SlimDX;
 using SlimDX.Direct3D9;
-using SlimDX.Windows;
 using System.Collections.Generic;
 
 namespace DXGraphics
@@ -49,7 +48,7 @@ namespace DXGraphics
                         UVData = (UVXSaveData)formatter.Deserialize(ms);
                         BuildTagList();
 
-                        string fileMask = System.Windows.Forms.Application.StartupPath + "\\" + filename + "x";
+                        string fileMask = Path.Combine(System.Windows.Forms.Application.StartupPath, filename) + "x";
                         loadMask(fileMask);
                     }
                     catch (System.Exception)
@@ -66,7 +65,7 @@ namespace DXGraphics
             }
 
 
-            string file =  System.Windows.Forms.Application.StartupPath + "\\" + filename;
+            string file =  Path.Combine(System.Windows.Forms.Application.StartupPath, filename);
             string newFile = file + "x";
 
             if (File.Exists(newFile))
