@@ -423,9 +423,9 @@ namespace DXGraphics
 
             if (currentLoader != null)
             {
-                // Closed, but currentLoader and currentpath are not reset, so a later load from
-                // the same path would use the closed loader.
+                // Closed, and the path forgotten, so a later load opens its pack again.
                 currentLoader.Close();
+                currentpath = "";
             }
         }
 
