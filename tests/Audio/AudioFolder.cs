@@ -64,11 +64,11 @@ public sealed class AudioFolder : IDisposable
         File.WriteAllText(written[0], AudioTxt);
         using (ResourceWriter pack = new ResourceWriter(written[1]))
         {
-            pack.AddResource("click", new MemoryStream(Wav(22050, 0.2)));
+            pack.AddResource("click", new MemoryStream(Wav(22050, 0.5)));
             pack.AddResource("long", new MemoryStream(Wav(44100, 3)));
-            pack.AddResource("boom", Mp3(8));
+            pack.AddResource("boom", Mp3(24));
         }
-        File.WriteAllBytes(written[2], Wav(44100, 0.2));
+        File.WriteAllBytes(written[2], Wav(44100, 0.5));
         File.WriteAllBytes(written[3], Mp3(200));
         File.WriteAllBytes(written[4], Mp3(4));
     }
@@ -77,7 +77,7 @@ public sealed class AudioFolder : IDisposable
     public string ShortMusic { get { return written[4]; } }
 
     /// <summary>16-bit mono silence.</summary>
-    public static byte[] Wav(int rate, double seconds)
+    private static byte[] Wav(int rate, double seconds)
     {
         MemoryStream ms = new MemoryStream();
         using (WaveFileWriter writer = new WaveFileWriter(ms, new WaveFormat(rate, 16, 1)))
@@ -90,7 +90,7 @@ public sealed class AudioFolder : IDisposable
     }
 
     /// <summary>MPEG-1 Layer III frames, 128 kbit/s, 44.1 kHz stereo: 417 bytes and 1152 samples each.</summary>
-    public static byte[] Mp3(int frames)
+    private static byte[] Mp3(int frames)
     {
         byte[] data = new byte[417 * frames];
         for (int i = 0; i < data.Length; i += 417)

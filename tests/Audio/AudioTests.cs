@@ -39,9 +39,9 @@ public class AudioTests : IDisposable
         audio.Play("boom");
         Assert.True(audio.isSoundPlaying("click"));
         Assert.True(audio.isSoundPlaying("boom"));
-        // 0.2 s at 22050 Hz mono, made 44100 Hz, then stereo 32-bit float; 8 frames of 1152 samples.
-        Assert.Equal(70560, AudioFolder.Sample(audio, "click.wav").Length);
-        Assert.Equal(8 * 1152 * 8, AudioFolder.Sample(audio, "boom.mp3").Length);
+        // 0.5 s at 22050 Hz mono, made 44100 Hz, then stereo 32-bit float; 24 frames of 1152 samples.
+        Assert.Equal(176400, AudioFolder.Sample(audio, "click.wav").Length);
+        Assert.Equal(24 * 1152 * 8, AudioFolder.Sample(audio, "boom.mp3").Length);
         Assert.True(AudioFolder.Within(() => !audio.isSoundPlaying("click") && !audio.isSoundPlaying("boom")));
         audio.Play("click");
         Assert.True(audio.isSoundPlaying("click"));
