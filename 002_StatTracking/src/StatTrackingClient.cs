@@ -78,6 +78,16 @@ namespace StatTracking
 		
 		public void Init (string url, string GUID)
 		{
+			SetURL(url);
+			SetUserGUID(GUID);
+			// binary messages: the SOAP formatter takes no generic lists.
+			channel = new HttpChannel(null, new BinaryClientFormatterSinkProvider(), null);
+			ChannelServices.RegisterChannel(channel, false);
+			svc = (IStatTrackingService)Activator.GetObject(typeof(IStatTrackingService), _ServiceURL);
+			// asked once; GetActiveReportsCallback builds the reports from the reply.
+			Delegate_GetActiveReportTypes d = new Delegate_GetActiveReportTypes(svc.GetActiveReportTypes);
+			d.BeginInvoke(_UserGUID, CalculateMD5Hash(_UserGUID), new AsyncCallback(GetActiveReportsCallback), null);
+			_ContactedServer = true;
 		}
 		
 		private IReport CreateReport(int type, object data)
@@ -159,6 +169,8 @@ namespace StatTracking
 		
 		public void ActivateTrigger(int type, object value)
 		{
+			// buffered until Update hands it on, with the time it happened.
+			_Triggerbuffer.Add(new TriggerBufferObject(type, value));
 		}
 
 		public void SetTriggerState(int trigType, bool active)
@@ -198,10 +210,75 @@ namespace StatTracking
 	    // updateable
 		public void Update(double deltaTime)
 		{
+			// Triggers stay buffered until the active-report reply has arrived and a user ID is set.
+			if (_ReportsReady && _UserGUID != "")
+			{
+					foreach (TriggerBufferObject t in _Triggerbuffer)
+					{
+						// the replacements that completed reports asked for (AddReport) join before
+						// each trigger, so the next trigger reaches them.
+						_ActiveReports.AddRange(_NewReports);
+						_NewReports.Clear();
+						foreach (IReport r in _ActiveReports)
+						{
+							if (r.State() == ReportStateID.Active)
+							{
+								r.Trigger(t.Type, t.Obj, t.TriggerTime);
+							}
+						}
+					}
+					_Triggerbuffer.Clear();
+					_ActiveReports.AddRange(_NewReports);
+					_NewReports.Clear();
+
+					int waiting = _ActiveReports.FindAll(r => r.State() == ReportStateID.Complete).Count;
+					if (waiting > 0 && !_CallbackPending && (waiting >= _SendLimit || DateTime.Now.Subtract(_PreviousSentTime).TotalSeconds >= _SendInterval))
+					{
+						_CallbackPending = true;
+						_PreviousSentTime = DateTime.Now;
+						Delegate_StoreReportBatch d = new Delegate_StoreReportBatch(svc.StoreReportBatch);
+						d.BeginInvoke(_UserGUID, CalculateMD5Hash(_UserGUID), TakeCompletedReports(), new AsyncCallback(StoreReportBatchCallback), null);
+					}
+			}
+		}
+
+		// the data of every completed report, which are marked Sent and dropped from the active list.
+		private List<ReportData> TakeCompletedReports()
+		{
+			List<ReportData> reports = new List<ReportData>();
+			foreach (IReport r in _ActiveReports)
+			{
+				if (r.State() == ReportStateID.Complete)
+				{
+					reports.Add(r.GetReportData());
+					r.State(ReportStateID.Sent);
+				}
+			}
+			_ActiveReports.RemoveAll(r => r.State() == ReportStateID.Sent);
+			return reports;
 		}
 
 		public void Terminate()
 		{
+			if (!_ContactedServer)
+				return;
+			foreach (IReport r in _ActiveReports)
+			{
+				if (r.State() == ReportStateID.Active)
+				{
+					r.Trigger(TriggerTypeID.GameTerminate, null, DateTime.Now);
+				}
+			}
+			List<ReportData> reports = TakeCompletedReports();
+			if (reports.Count > 0)
+			{
+				// the last batch is waited for before the channel goes.
+				Delegate_StoreReportBatch d = new Delegate_StoreReportBatch(svc.StoreReportBatch);
+				IAsyncResult sent = d.BeginInvoke(_UserGUID, CalculateMD5Hash(_UserGUID), reports, new AsyncCallback(StoreReportBatchCallback), null);
+				sent.AsyncWaitHandle.WaitOne();
+			}
+			ChannelServices.UnregisterChannel(channel);
+			_ContactedServer = false;
 		}
 
 		public string CalculateMD5Hash(string input)
