@@ -292,6 +292,7 @@ namespace DXGraphics
             renderTarget.MouseLeave += new EventHandler(this.Viewport3D_MouseLeave);
             renderTarget.MouseWheel += new MouseEventHandler(this.Viewport3D_MouseWheel);
             renderTarget.PreviewKeyDown += new PreviewKeyDownEventHandler(this.Viewport3D_PreviewKeyPress);
+            renderTarget.KeyPress += new KeyPressEventHandler(this.Viewport3D_KeyPress);
         }
 
         Direct3D direct3D;

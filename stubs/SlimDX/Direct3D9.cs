@@ -1,7 +1,8 @@
 // Plain stand-in for SlimDX.Direct3D9 (the Direct3D 9 renderer is not rebuilt here): only the
-// members the DXGraphics files call. The device draws and presents nothing and always answers
-// Success; buffers and textures hand out real memory of their size when locked; images and textures
-// report the real size of the image they are made from.
+// members the DXGraphics files call. The device draws and presents nothing, only noting each draw
+// in a plain list (GetStreamSource gives back the buffer drawn from), and always answers Success;
+// buffers and textures hand out real memory of their size when locked; images and textures report
+// the real size of the image they are made from.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -72,6 +73,11 @@ namespace SlimDX.Direct3D9
     public class Device : IDisposable
     {
         private readonly Dictionary<RenderState, int> renderStates = new Dictionary<RenderState, int>();
+        private VertexBuffer streamSource;
+        private int streamStride;
+
+        /// <summary>Not in SlimDX: a plain record of the draws received, one line each, for tests to read.</summary>
+        public readonly List<string> Drawn = new List<string>();
 
         public Device(Direct3D direct3D, int adapter, DeviceType deviceType, IntPtr controlHandle, CreateFlags createFlags, PresentParameters presentParameters)
         {
@@ -99,13 +105,19 @@ namespace SlimDX.Direct3D9
         public void SetSamplerState<T>(int sampler, SamplerState type, T value) where T : struct { }
         public void SetTransform(TransformState state, Matrix value) { }
         public void SetTexture(int sampler, Texture texture) { }
-        public void SetStreamSource(int stream, VertexBuffer vertexBuffer, int offsetInBytes, int stride) { }
+        public void SetStreamSource(int stream, VertexBuffer vertexBuffer, int offsetInBytes, int stride) { streamSource = vertexBuffer; streamStride = stride; }
+
+        public void GetStreamSource(int stream, out VertexBuffer vertexBuffer, out int offsetInBytes, out int stride)
+        {
+            vertexBuffer = streamSource; offsetInBytes = 0; stride = streamStride;
+        }
+
         public void Clear(ClearFlags flags, int color, float zdepth, int stencil) { }
         public void BeginScene() { }
         public void EndScene() { }
         public Result Present() { return ResultCode.Success; }
-        public void DrawPrimitives(PrimitiveType primitiveType, int startIndex, int primitiveCount) { }
-        public void DrawIndexedPrimitives(PrimitiveType primitiveType, int baseVertexIndex, int minimumVertexIndex, int numberOfVertices, int startIndex, int primitiveCount) { }
+        public void DrawPrimitives(PrimitiveType primitiveType, int startIndex, int primitiveCount) { Drawn.Add(primitiveType + " " + primitiveCount); }
+        public void DrawIndexedPrimitives(PrimitiveType primitiveType, int baseVertexIndex, int minimumVertexIndex, int numberOfVertices, int startIndex, int primitiveCount) { Drawn.Add("Indexed " + primitiveCount); }
         public void Dispose() { }
     }
 
@@ -236,13 +248,21 @@ namespace SlimDX.Direct3D9
 
     public class Sprite : IDisposable
     {
-        public Sprite(Device device) { }
+        private readonly Device device;
+
+        public Sprite(Device device) { this.device = device; }
 
         public Matrix Transform { get; set; }
 
         public void Begin(SpriteFlags flags) { }
         public void End() { }
-        public void Draw(Texture texture, Rectangle sourceRect, Color4 color) { }
+
+        public void Draw(Texture texture, Rectangle sourceRect, Color4 color)
+        {
+            Rectangle r = sourceRect;
+            device.Drawn.Add(FormattableString.Invariant($"Sprite {r.X},{r.Y},{r.Width},{r.Height} at {Transform.M41},{Transform.M42}"));
+        }
+
         public void Dispose() { }
     }
 
@@ -260,9 +280,11 @@ namespace SlimDX.Direct3D9
     {
         private static readonly Graphics measure = Graphics.FromImage(new Bitmap(1, 1));
         private System.Drawing.Font font;
+        private readonly Device device;
 
         public Font(Device device, int height, int width, FontWeight weight, int mipLevels, bool isItalic, CharacterSet characterSet, Precision precision, FontQuality quality, PitchAndFamily pitchAndFamily, string faceName)
         {
+            this.device = device;
             font = new System.Drawing.Font(faceName, height, weight >= FontWeight.Bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
         }
 
@@ -280,6 +302,7 @@ namespace SlimDX.Direct3D9
 
         public int DrawString(Sprite sprite, string text, Rectangle rect, DrawTextFormat format, Color color)
         {
+            device.Drawn.Add("Text " + text + " at " + rect.X + "," + rect.Y);
             return MeasureString(sprite, text, format).Height;
         }
 
