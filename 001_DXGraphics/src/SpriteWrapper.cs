@@ -1671,13 +1671,13 @@ namespace DXGraphics
                 if (this.size.Width < screenWidth)
                 {
                     // if the texture width < viewport width
-                    this.pos2d.X = (gfx.ViewportWidth - this.size.Width) / 2;
+                    this.pos2d.X = (screenWidth - this.size.Width) / 2;
                 }
 
                 if (this.size.Height < screenHeight)
                 {
                     // if the texture height < viewport height
-                    this.pos2d.Y = (gfx.ViewportHeight - this.size.Height) / 2;
+                    this.pos2d.Y = (screenHeight - this.size.Height) / 2;
                 }
             }
         }
