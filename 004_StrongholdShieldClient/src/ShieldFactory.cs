@@ -148,6 +148,8 @@ namespace Stronghold.ShieldClient
 						count = theStream.Read(tempByteArray, 0, tempByteArray.Length);
 						mss.Write(tempByteArray, 0, count);
 					} while (count != 0);
+					// Closing the response hands its connection back for the next request.
+					resp.Close();
 
 					byte[] downloadedData = mss.ToArray();
 
@@ -324,6 +326,8 @@ namespace Stronghold.ShieldClient
 						count = theStream.Read(tempByteArray, 0, tempByteArray.Length);
 						mss.Write(tempByteArray, 0, count);
 					} while (count != 0);
+					// Closing the response hands its connection back for the next request.
+					resp.Close();
 
 					byte[] downloadedData = mss.ToArray();
 
