@@ -76,7 +76,7 @@ public sealed class GfxHost : Form
             }
             uint a = 1, b = 0;
             foreach (byte x in data) { a = (a + x) % 65521; b = (b + a) % 65521; }
-            fs.Write(BitConverter.GetBytes((b << 16) | a).Reverse().ToArray(), 0, 4);
+            fs.Write(Enumerable.Reverse(BitConverter.GetBytes((b << 16) | a)).ToArray(), 0, 4);
         }
     }
 
