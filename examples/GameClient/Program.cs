@@ -31,7 +31,7 @@ static class Program
         Directory.SetCurrentDirectory(Application.StartupPath);
 
         DDText.loadText(Application.StartupPath + Path.DirectorySeparatorChar);
-        GameForm form = new GameForm { ClientSize = new Size(640, 480), Text = DDText.getText(DDText.TEXT_StrongholdKingdomsUpdater) };
+        GameForm form = new GameForm { ClientSize = new Size(640, 480), Text = DDText.getText(DDText.TEXT_UpdatingName) };
         Console.WriteLine("Window title from DDText: " + form.Text);
         form.Show();
 
