@@ -215,10 +215,6 @@ namespace StatTracking
 			{
 					foreach (TriggerBufferObject t in _Triggerbuffer)
 					{
-						// the replacements that completed reports asked for (AddReport) join before
-						// each trigger, so the next trigger reaches them.
-						_ActiveReports.AddRange(_NewReports);
-						_NewReports.Clear();
 						foreach (IReport r in _ActiveReports)
 						{
 							if (r.State() == ReportStateID.Active)
@@ -226,10 +222,12 @@ namespace StatTracking
 								r.Trigger(t.Type, t.Obj, t.TriggerTime);
 							}
 						}
+						// the replacements that completed reports asked for (AddReport) join after
+						// each trigger, so the next trigger reaches them.
+						_ActiveReports.AddRange(_NewReports);
+						_NewReports.Clear();
 					}
 					_Triggerbuffer.Clear();
-					_ActiveReports.AddRange(_NewReports);
-					_NewReports.Clear();
 
 					int waiting = _ActiveReports.FindAll(r => r.State() == ReportStateID.Complete).Count;
 					if (waiting > 0 && !_CallbackPending && (waiting >= _SendLimit || DateTime.Now.Subtract(_PreviousSentTime).TotalSeconds >= _SendInterval))

@@ -125,13 +125,17 @@ namespace SlimDX.Direct3D9
     public class Resource : IDisposable
     {
         private IntPtr memory = IntPtr.Zero;
-        private int size;
+        private readonly int size;
 
-        protected DataStream LockMemory(int sizeInBytes, int offset, int lockSize)
+        protected Resource(int sizeInBytes)
+        {
+            size = sizeInBytes;
+        }
+
+        protected DataStream LockMemory(int offset, int lockSize)
         {
             if (memory == IntPtr.Zero)
             {
-                size = sizeInBytes;
                 memory = Marshal.AllocHGlobal(size);
             }
             return new DataStream(memory + offset, lockSize == 0 ? size - offset : lockSize);
@@ -149,27 +153,21 @@ namespace SlimDX.Direct3D9
 
     public class VertexBuffer : Resource
     {
-        private readonly int sizeInBytes;
-
-        public VertexBuffer(Device device, int sizeInBytes, Usage usage, VertexFormat format, Pool pool)
+        public VertexBuffer(Device device, int sizeInBytes, Usage usage, VertexFormat format, Pool pool) : base(sizeInBytes)
         {
-            this.sizeInBytes = sizeInBytes;
         }
 
-        public DataStream Lock(int offset, int size, LockFlags flags) { return LockMemory(sizeInBytes, offset, size); }
+        public DataStream Lock(int offset, int size, LockFlags flags) { return LockMemory(offset, size); }
         public void Unlock() { }
     }
 
     public class IndexBuffer : Resource
     {
-        private readonly int sizeInBytes;
-
-        public IndexBuffer(Device device, int sizeInBytes, Usage usage, Pool pool, bool sixteenBit)
+        public IndexBuffer(Device device, int sizeInBytes, Usage usage, Pool pool, bool sixteenBit) : base(sizeInBytes)
         {
-            this.sizeInBytes = sizeInBytes;
         }
 
-        public DataStream Lock(int offset, int size, LockFlags flags) { return LockMemory(sizeInBytes, offset, size); }
+        public DataStream Lock(int offset, int size, LockFlags flags) { return LockMemory(offset, size); }
         public void Unlock() { }
     }
 
@@ -183,7 +181,7 @@ namespace SlimDX.Direct3D9
     {
         private readonly SurfaceDescription description;
 
-        public Texture(Device device, int width, int height, int levelCount, Usage usage, Format format, Pool pool)
+        public Texture(Device device, int width, int height, int levelCount, Usage usage, Format format, Pool pool) : base(width * height * 4)
         {
             description.Width = width;
             description.Height = height;
@@ -205,7 +203,7 @@ namespace SlimDX.Direct3D9
 
         public DataRectangle LockRectangle(int level, LockFlags flags)
         {
-            return new DataRectangle(description.Width * 4, LockMemory(description.Width * description.Height * 4, 0, 0));
+            return new DataRectangle(description.Width * 4, LockMemory(0, 0));
         }
 
         public void UnlockRectangle(int level) { }
