@@ -2529,6 +2529,7 @@ namespace DXGraphics
         {
             keyCode = e.KeyValue;
             keyShifted = e.Shift;
+            keyControlled = e.Control;
         }
         public void Viewport3D_MouseEnter(object sender, EventArgs e)
         {
@@ -2558,6 +2559,7 @@ namespace DXGraphics
             currentKey = '\0';
             keyCode = 0;
             keyShifted = false;
+            keyControlled = false;
         }
 
         #endregion

@@ -17,7 +17,7 @@ namespace DXGraphics
         public ResourceLoader(string fileName)
         {
             Application.DoEvents();
-            rr = new System.Resources.ResourceReader(fileName);
+            rr = new System.Resources.ResourceReader(fileName.Replace('\\', Path.DirectorySeparatorChar));
             en = rr.GetEnumerator();
         }
 

@@ -213,30 +213,30 @@ namespace StatTracking
 			// Triggers stay buffered until the active-report reply has arrived and a user ID is set.
 			if (_ReportsReady && _UserGUID != "")
 			{
-					foreach (TriggerBufferObject t in _Triggerbuffer)
+				foreach (TriggerBufferObject t in _Triggerbuffer)
+				{
+					foreach (IReport r in _ActiveReports)
 					{
-						foreach (IReport r in _ActiveReports)
+						if (r.State() == ReportStateID.Active)
 						{
-							if (r.State() == ReportStateID.Active)
-							{
-								r.Trigger(t.Type, t.Obj, t.TriggerTime);
-							}
+							r.Trigger(t.Type, t.Obj, t.TriggerTime);
 						}
-						// the replacements that completed reports asked for (AddReport) join after
-						// each trigger, so the next trigger reaches them.
-						_ActiveReports.AddRange(_NewReports);
-						_NewReports.Clear();
 					}
-					_Triggerbuffer.Clear();
+					// the replacements that completed reports asked for (AddReport) join after
+					// each trigger, so the next trigger reaches them.
+					_ActiveReports.AddRange(_NewReports);
+					_NewReports.Clear();
+				}
+				_Triggerbuffer.Clear();
 
-					int waiting = _ActiveReports.FindAll(r => r.State() == ReportStateID.Complete).Count;
-					if (waiting > 0 && !_CallbackPending && (waiting >= _SendLimit || DateTime.Now.Subtract(_PreviousSentTime).TotalSeconds >= _SendInterval))
-					{
-						_CallbackPending = true;
-						_PreviousSentTime = DateTime.Now;
-						Delegate_StoreReportBatch d = new Delegate_StoreReportBatch(svc.StoreReportBatch);
-						d.BeginInvoke(_UserGUID, CalculateMD5Hash(_UserGUID), TakeCompletedReports(), new AsyncCallback(StoreReportBatchCallback), null);
-					}
+				int waiting = _ActiveReports.FindAll(r => r.State() == ReportStateID.Complete).Count;
+				if (waiting > 0 && !_CallbackPending && (waiting >= _SendLimit || DateTime.Now.Subtract(_PreviousSentTime).TotalSeconds >= _SendInterval))
+				{
+					_CallbackPending = true;
+					_PreviousSentTime = DateTime.Now;
+					Delegate_StoreReportBatch d = new Delegate_StoreReportBatch(svc.StoreReportBatch);
+					d.BeginInvoke(_UserGUID, CalculateMD5Hash(_UserGUID), TakeCompletedReports(), new AsyncCallback(StoreReportBatchCallback), null);
+				}
 			}
 		}
 

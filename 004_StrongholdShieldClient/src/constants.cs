@@ -56,7 +56,7 @@ namespace Stronghold.ShieldClient
 		/// </summary>
 		public const string MASK_SVG = "<path d=\"M0,0 H400 V440 H0 Z " + SHIELD_PATH + "\" fill=\"#ff00ff\" fill-rule=\"evenodd\"/>";
 
-		public const string SVG_TAG_BIG = "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"400\" height=\"440\">";
+		public const string SVG_TAG_BIG = "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"400\" height=\"440\" viewBox=\"0 0 400 440\">";
 		public const string SVG_TAG_CLOSE = "</svg>";
 
 		public static string GetEmptyShield()

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using DXGraphics;
 using Xunit;
 
@@ -107,6 +108,25 @@ public class AssetLoaderTests : IDisposable
         BaseImage card = new BaseImage(pack, "card.png", BaseImage.loadType.CARD);
 
         Assert.Equal(new Size(9, 9), card.Size);
+    }
+
+    [Fact]
+    public void ImageRegisteredUnderALibraryPackPathLoadsFromThatLayout()
+    {
+        string folder = Environment.CurrentDirectory;
+        Directory.CreateDirectory(assets.PathOf(Path.Combine("AssetIcons", "Cards")));
+        assets.Pack(Path.Combine("AssetIcons", "Cards", "Cards.resources"), "king", TempAssets.Filled(12, 18, Color.Red));
+        Environment.CurrentDirectory = assets.Dir;
+        try
+        {
+            BaseImage king = new BaseImage(AssetPaths.AssetIconsCards, "king.png", BaseImage.loadType.CARD);
+
+            Assert.Equal(new Size(12, 18), king.Size);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = folder;
+        }
     }
 
     [Fact]

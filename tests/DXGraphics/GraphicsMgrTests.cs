@@ -278,13 +278,16 @@ public class GraphicsMgrTests : IDisposable
         Assert.Equal(new[] { 106, 97, -1, 0 }, new[] { gfx.currentMouseX, gfx.currentMouseY, gfx.mouseXDirc, gfx.mouseYDirc });
         Assert.True(gfx.mouseForward && !gfx.mouseBackward);
         Assert.Equal((int)Keys.A, gfx.keyCode);
-        Assert.True(gfx.keyShifted);
+        Assert.True(gfx.keyShifted && !gfx.keyControlled);
         Assert.Equal('a', gfx.currentKey);
+        host.RaisePreviewKeyDown(Keys.C | Keys.Control);
+        Assert.Equal(67, gfx.keyCode);
+        Assert.True(gfx.keyControlled && !gfx.keyShifted);
 
         gfx.clearInput();
         host.RaiseMouseLeave();
 
-        Assert.False(gfx.leftClick || gfx.rightClick || gfx.mouseForward || gfx.keyShifted || gfx.mouseInControl);
+        Assert.False(gfx.leftClick || gfx.rightClick || gfx.mouseForward || gfx.keyShifted || gfx.keyControlled || gfx.mouseInControl);
         Assert.True(gfx.rightmousedown);
         Assert.Equal(0, gfx.keyCode);
         Assert.Equal('\0', gfx.currentKey);

@@ -72,6 +72,12 @@ public class ShieldTests
 
         Assert.Equal(Color.FromArgb(255, 255, 12, 0), bitmap.GetPixel(50, 50));
         Assert.Equal(0, bitmap.GetPixel(1, 1).A);
+
+        Bitmap whole = new Shield(Plain(1, 9)).Render(100, 110);
+
+        Assert.Equal(new Size(100, 110), whole.Size);
+        Assert.Equal(Color.FromArgb(255, 255, 12, 0), whole.GetPixel(50, 55));
+        Assert.Equal(new byte[] { 0, 0 }, new[] { whole.GetPixel(4, 105).A, whole.GetPixel(95, 105).A });
     }
 
     [Fact]
