@@ -125,11 +125,26 @@ uint32_t waveOutPrepareHeader(Device *device, WaveHeader *header, uint32_t size)
     return MMSYSERR_NOERROR;
 }
 
+/* A buffer still queued is taken out of the queue first: its caller is about to free it, as NAudio
+ * does when its playback thread ended without a reset (at the end of an app domain or the process),
+ * so the play thread must not touch it again. */
 uint32_t waveOutUnprepareHeader(Device *device, WaveHeader *header, uint32_t size)
 {
     if (header == NULL || size < sizeof(WaveHeader)) return MMSYSERR_INVALPARAM;
-    if (header->flags & WHDR_INQUEUE) return WAVERR_STILLPLAYING;
-    setFlags(header, header->flags & ~WHDR_PREPARED);
+    if (header->flags & WHDR_INQUEUE)
+    {
+        pthread_mutex_lock(&device->lock);
+        WaveHeader **link = &device->first, *previous = NULL;
+        while (*link != NULL && *link != header) previous = *link, link = &previous->next;
+        if (*link == header)
+        {
+            *link = header->next;
+            if (device->last == header) device->last = previous;
+        }
+        pthread_cond_signal(&device->wake);
+        pthread_mutex_unlock(&device->lock);
+    }
+    setFlags(header, header->flags & ~(WHDR_PREPARED | WHDR_INQUEUE));
     return MMSYSERR_NOERROR;
 }
 
