@@ -323,9 +323,11 @@ namespace DXGraphics
 
         private void loadUVAssetsIntoMemory(string path, string assetURI, int spritecount)
         {
-            // Opens its own loader per sheet and leaves currentLoader and currentpath as they are.
+            // Opens its own loader per sheet, closed once the sheet is cut, and leaves currentLoader
+            // and currentpath as they are.
             ResourceLoader l = new ResourceLoader(path);
             Image[] ret = l.LoadImagesFromUV(assetURI);
+            l.Close();
             // The sprite count must match exactly; the slots were already handed out by index, so
             // a mismatch would leave some of them blank or off by one.
             if (ret.Length != spritecount)

@@ -139,6 +139,8 @@ namespace DXGraphics
 
             if (soundCreated)
             {
+                CloseWaveOut();
+                mixer.Dispose();
                 soundCreated = false;
             }
         }
@@ -705,6 +707,11 @@ namespace DXGraphics
                 {
                     WaveStream mp3Reader = new NAudio.Wave.Mp3FileReader(filename);
                     WaveStream pcmStream = WaveFormatConversionStream.CreatePcmStream(mp3Reader);
+                    // The mixer takes 44100 Hz only, as AudioSample gives it.
+                    if (pcmStream.WaveFormat.SampleRate != 44100)
+                    {
+                        pcmStream = new WaveFormatConversionStream(new WaveFormat(44100, 16, pcmStream.WaveFormat.Channels), pcmStream);
+                    }
                     WaveStream blockAlignedStream = new BlockAlignReductionStream(pcmStream);
                     data.mp3Stream = new WaveChannel32(blockAlignedStream);
                     data.mp3Stream.Position = 0;
@@ -783,7 +790,7 @@ namespace DXGraphics
             MP3Data data = (MP3Data)mp3Data[channel];
 
             data.masterMP3Volume = masterVolume;
-            if (isMP3Playing(channel))
+            if (isMP3Playing(channel) || isMP3Paused(channel))
             {
                 data=(MP3Data)mp3Data[channel];
                 data.mp3Stream.Volume = data.currentMp3Volume * data.masterMP3Volume;

@@ -41,8 +41,8 @@ namespace DXGraphics
                 }
                 catch (Exception)
                 {
-                    // Both attempts failed, so font stays null and drawText and getTextSize will
-                    // throw until initFont succeeds.
+                    // Both attempts failed, so font stays null: drawText draws nothing and
+                    // getTextSize gives an empty rectangle.
                     font = null;
                     return;
                 }
@@ -85,6 +85,7 @@ namespace DXGraphics
             // word-wrap limit.
             Rectangle rect = new Rectangle((int)x, (int)y, 1000, 50);// rect max size
 
+            if (font == null) { return; }
             font.DrawString(null, text, rect, flags, col);
         }
 
@@ -96,6 +97,7 @@ namespace DXGraphics
             // The rect above is not used: MeasureString with WordBreak and no rect measures
             // without the 1000-pixel wrap width, so wrapped text can measure wider than drawText
             // shows it.
+            if (font == null) { return new Rectangle(); }
             return font.MeasureString(null, text, flags);
         }
     }

@@ -129,6 +129,8 @@ namespace DXGraphics
 
         String currentlyLoadingMain = "";
         String currentlyLoadingLoader = "";
+        // Makes the check and the claim in waitLoading one step for the main and loader threads.
+        readonly object loadingLock = new object();
 
         Color myThickColor = ARGBColors.Black;
         float myThickThickness = 0.5f;
@@ -183,16 +185,15 @@ namespace DXGraphics
 
         public void resizeWindow()
         {
-            // Zero sizes, as when minimized, are ignored. The viewport changes at once; the back
-            // buffer follows when the scheduled reset runs five frames later.
+            // Zero sizes, as when minimized, are ignored. The device's viewport and the back buffer
+            // both follow when the scheduled reset runs five frames later, since Direct3D refuses a
+            // viewport larger than the back buffer.
             if (renderTarget.Width > 0 && renderTarget.Height > 0)
             {
                 viewportWidth = renderTarget.Width;
                 viewportHeight = renderTarget.Height;
 
                 this.ClientSize = RenderTarget.ClientSize;
-
-                dev.Viewport = new Viewport(0, 0, viewportWidth, viewportHeight);
 
                 pendingResetCount = 5;
             }
@@ -239,6 +240,7 @@ namespace DXGraphics
             {
                 // Reset the device.
                 dev.Reset(presentParams);
+                dev.Viewport = new Viewport(0, 0, viewportWidth, viewportHeight);
 
                 // Recreate the buffers
                 m_vbLineBuffer = new VertexBuffer(dev, (CustomVertex.PositionColored.SizeInBytes * NUM_LINES * 2), Usage.WriteOnly, CustomVertex.PositionColored.Format, Pool.Default);
@@ -425,10 +427,20 @@ namespace DXGraphics
                 font2 = null;
             }
 
-            // Sprite, fonts and textures are released before the device they were created on.
+            // Sprite, fonts, textures, buffers and overlay textures are released before the device
+            // they were created on.
             unloadTextures();
+            m_vbLineBuffer.Dispose();
+            m_vbPolyBuffer.Dispose();
+            m_vbQuadBuffer.Dispose();
+            m_vbIndexedQuadBuffer.Dispose();
+            if (sourceTex != null) { sourceTex.Dispose(); sourceTex = null; }
+            if (destTex != null) { destTex.Dispose(); destTex = null; }
+            if (pbSourceTex != null) { pbSourceTex.Dispose(); pbSourceTex = null; }
+            if (pbDestTex != null) { pbDestTex.Dispose(); pbDestTex = null; }
 
             dev.Dispose();
+            direct3D.Dispose();
             m_vbLineBuffer = null;
             m_vbPolyBuffer = null;
             dev = null;
@@ -511,6 +523,7 @@ namespace DXGraphics
             while (retry)
             {
                 retry = false;
+                i = 0;
                 try
                 {
                     // Entries from loadTextureFromBitmap have an empty imageFilename and never
@@ -617,10 +630,11 @@ namespace DXGraphics
             //Add it to the list of loaded textures
             Monitor.Enter(loadedTextures);
             loadedTextures.Add(newTexture);
+            int id = loadedTextures.Count - 1;
             Monitor.Exit(loadedTextures);
             clearLoading();
             //Return the texture's id (index to internal array of textures)
-            return loadedTextures.Count - 1;
+            return id;
         }
 
         /// <summary>
@@ -690,9 +704,10 @@ namespace DXGraphics
 
             Monitor.Enter(loadedTextures);
             loadedTextures.Add(newTexture);
+            int id = loadedTextures.Count - 1;
             Monitor.Exit(loadedTextures);
             //Return the texture's id (index to internal array of textures)
-            return loadedTextures.Count - 1;
+            return id;
         }
 
         System.Drawing.Bitmap bmp;
@@ -720,6 +735,7 @@ namespace DXGraphics
             {
                 // A lock failure drops the texture so the retry creates a fresh one. After more
                 // than five consecutive failures, null is returned and the count starts over.
+                destTex.Dispose();
                 destTex = null;
                 lockErrors++;
                 if (lockErrors > 5)
@@ -912,6 +928,7 @@ namespace DXGraphics
             // Blocks while either thread is loading the same name; DoEvents keeps the UI pumping
             // during the wait. Each path that returns after this must call clearLoading, or later
             // loads of that name wait forever.
+            Monitor.Enter(loadingLock);
             while ((currentlyLoadingMain == checkName) || (currentlyLoadingLoader == checkName))
             {
                 System.Threading.Thread.Sleep(10);
@@ -928,6 +945,7 @@ namespace DXGraphics
             {
                 currentlyLoadingMain = checkName;
             }
+            Monitor.Exit(loadingLock);
         }
 
         private void clearLoading()
@@ -962,6 +980,7 @@ namespace DXGraphics
             while (retry)
             {
                 retry = false;
+                i = 0;
                 try
                 {
                     foreach (TextureInfo ti in loadedTextures)
@@ -1058,10 +1077,13 @@ namespace DXGraphics
                 }
 
                 //Add it to the list of loaded textures
+                Monitor.Enter(loadedTextures);
                 loadedTextures.Add(newTexture);
+                int id = loadedTextures.Count - 1;
+                Monitor.Exit(loadedTextures);
                 clearLoading();
                 //Return the texture's id (index to internal array of textures)
-                return loadedTextures.Count - 1;
+                return id;
             }
 
             clearLoading();
@@ -1887,8 +1909,8 @@ namespace DXGraphics
             }
             else
             {
-                //Clear() the back buffer to black
-                D3DDevice.Clear(ClearFlags.Target, ARGBColors.Black.ToArgb(), 1.0f, 0);
+                //Clear() the back buffer to the background colour
+                D3DDevice.Clear(ClearFlags.Target, backgroundColor.ToArgb(), 1.0f, 0);
                 //Begin the scene
                 D3DDevice.BeginScene();
 
@@ -1999,8 +2021,8 @@ namespace DXGraphics
                 {
                     // Unfiltered sampling: each pixel takes the nearest texel.
                     dev.SetSamplerState(0, SamplerState.MipFilter, TextureFilter.None);
-                    dev.SetSamplerState(0, SamplerState.MinFilter, TextureFilter.None);
-                    dev.SetSamplerState(0, SamplerState.MagFilter, TextureFilter.None);
+                    dev.SetSamplerState(0, SamplerState.MinFilter, TextureFilter.Point);
+                    dev.SetSamplerState(0, SamplerState.MagFilter, TextureFilter.Point);
                     dev.SetSamplerState(0, SamplerState.MaxAnisotropy, int.MaxValue);
                     dev.SetSamplerState(0, SamplerState.MipMapLodBias, 0);
                 }

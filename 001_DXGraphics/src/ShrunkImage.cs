@@ -51,7 +51,7 @@ namespace DXGraphics
             
             // Lock the bitmap's bits.
             BitmapData bmpData =
-                b.LockBits(rect, ImageLockMode.ReadOnly, b.PixelFormat);
+                b.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             // Get the address of the first line.
             IntPtr ptr = bmpData.Scan0;
 
@@ -64,7 +64,7 @@ namespace DXGraphics
 
             // top bit
             int TopBit = 0;
-            for (int y = 0; y < tempImage.Height; y++)
+            for (int y = 0; y < tempImage.Height - 1; y++)
             {
                 bool isBlank = xLineBlank(0, y, tempImage.Width, Shrink_RgbBytes);
 
@@ -75,7 +75,7 @@ namespace DXGraphics
 
             // bottom bit
             int BottomBit = 0;
-            for (int y = tempImage.Height - 1; y >= 0; y--)
+            for (int y = tempImage.Height - 1; y > TopBit; y--)
             {
                 bool isBlank = xLineBlank(0, y, tempImage.Width, Shrink_RgbBytes);
 
@@ -86,7 +86,7 @@ namespace DXGraphics
 
             // left hand bit
             int LeftBit = 0;
-            for (int x = 0; x < tempImage.Width; x++)
+            for (int x = 0; x < tempImage.Width - 1; x++)
             {
                 bool isBlank = yLineBlank(0, x, tempImage.Height, tempImage.Width, Shrink_RgbBytes);
 
@@ -97,7 +97,7 @@ namespace DXGraphics
 
             // right hand bit
             int RightBit = 0;
-            for (int x = tempImage.Width - 1; x >= 0; x--)
+            for (int x = tempImage.Width - 1; x > LeftBit; x--)
             {
                 bool isBlank = yLineBlank(0, x, tempImage.Height, tempImage.Width, Shrink_RgbBytes);
 
@@ -135,7 +135,7 @@ namespace DXGraphics
 
             // Lock the bitmap's bits.
             BitmapData bmpData =
-                b.LockBits(rect, ImageLockMode.ReadOnly, b.PixelFormat);
+                b.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             // Get the address of the first line.
             IntPtr ptr = bmpData.Scan0;
 
@@ -148,7 +148,7 @@ namespace DXGraphics
 
             // top bit
             int TopBit = 0;
-            for (int y = 0; y < tempImage.Height; y++)
+            for (int y = 0; y < tempImage.Height - 1; y++)
             {
                 bool isBlank = xLineBlank(0, y, tempImage.Width, Shrink_RgbBytes);
 
@@ -159,7 +159,7 @@ namespace DXGraphics
 
             // bottom bit
             int BottomBit = 0;
-            for (int y = tempImage.Height - 1; y >= 0; y--)
+            for (int y = tempImage.Height - 1; y > TopBit; y--)
             {
                 bool isBlank = xLineBlank(0, y, tempImage.Width, Shrink_RgbBytes);
 
@@ -170,7 +170,7 @@ namespace DXGraphics
 
             // left hand bit
             int LeftBit = 0;
-            for (int x = 0; x < tempImage.Width; x++)
+            for (int x = 0; x < tempImage.Width - 1; x++)
             {
                 bool isBlank = yLineBlank(0, x, tempImage.Height, tempImage.Width, Shrink_RgbBytes);
 
@@ -181,7 +181,7 @@ namespace DXGraphics
 
             // right hand bit
             int RightBit = 0;
-            for (int x = tempImage.Width - 1; x >= 0; x--)
+            for (int x = tempImage.Width - 1; x > LeftBit; x--)
             {
                 bool isBlank = yLineBlank(0, x, tempImage.Height, tempImage.Width, Shrink_RgbBytes);
 

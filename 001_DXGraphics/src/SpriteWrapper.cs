@@ -1015,7 +1015,7 @@ namespace DXGraphics
 
                 if (finalFrame >= 280 && m_numAnimFrames > 13)
                 {
-                    currentTick = 279;
+                    finalFrame = 279;
                 }
 
                 // The source cell can change size from frame to frame, so defaultSize is taken
@@ -1327,6 +1327,9 @@ namespace DXGraphics
 
             if (checkSecondTextExists())
             {
+                // The first label's clamp offsets do not carry over to the second.
+                offsetX = 0;
+                offsetY = 0;
                 // Check if we need to fit the text entirely on screen (eg: leaders on minimap)
                 if (attachedText2.m_attackedTextKeepVisible && p != null)
                 {

@@ -55,9 +55,10 @@ namespace DXGraphics
         {
             XmlSerializer s = new XmlSerializer(typeof(UVSaveDataOriginal));
 
+            FileStream fs = null;
             try
             {
-                FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
+                fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
                 UVData = (UVSaveDataOriginal)s.Deserialize(fs);
                 fs.Close();
                 BuildTagList();
@@ -65,6 +66,8 @@ namespace DXGraphics
             }
             catch (System.Exception)
             {
+                if (fs != null)
+                    fs.Close();
                 return "";
             }
         }
@@ -97,7 +100,7 @@ namespace DXGraphics
 
             foreach (TextureAreaDataOriginal t in UVData.UVAreaList)
             {
-                if (t.tagString.Length > 0)
+                if (!string.IsNullOrEmpty(t.tagString))
                 {
 
                     tagList[num++] = taglistPtr;

@@ -177,9 +177,10 @@ namespace DXGraphics
         {
             // load the Mask image.  There maybe not be one.
             string mskFile = filename.Replace(".uvx", ".msk");
+            FileStream fs1 = null;
             try
             {
-                FileStream fs1 = new FileStream(mskFile, FileMode.Open, FileAccess.Read);
+                fs1 = new FileStream(mskFile, FileMode.Open, FileAccess.Read);
                 BinaryReader br = new BinaryReader(fs1);
 
 
@@ -207,6 +208,8 @@ namespace DXGraphics
             }
             catch (System.Exception)
             {
+                if (fs1 != null)
+                    fs1.Close();
             }
         }
 
@@ -228,7 +231,7 @@ namespace DXGraphics
             int ct = 2;
             foreach (TextureAreaData t in UVData.UVAreaList)
             {
-                if (t.tagString.Length > 0)
+                if (!string.IsNullOrEmpty(t.tagString))
                     ct++;
             }
 
@@ -242,7 +245,7 @@ namespace DXGraphics
 
             foreach (TextureAreaData t in UVData.UVAreaList)
             {
-                if (t.tagString.Length > 0)
+                if (!string.IsNullOrEmpty(t.tagString))
                 {
                     tagList[n++] = i;
                 }

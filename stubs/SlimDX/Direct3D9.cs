@@ -1,8 +1,9 @@
 // Plain stand-in for SlimDX.Direct3D9 (the Direct3D 9 renderer is not rebuilt here): only the
 // members the DXGraphics files call. The device draws and presents nothing, only noting each draw
-// in a plain list (GetStreamSource gives back the buffer drawn from), and always answers Success;
-// buffers and textures hand out real memory of their size when locked; images and textures report
-// the real size of the image they are made from.
+// in a plain list (GetStreamSource gives back the buffer drawn from), and always answers Success,
+// though it refuses a viewport past the back buffer as Direct3D does; buffers and textures hand
+// out real memory of their size when locked; images and textures report the real size of the
+// image they are made from.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -27,6 +28,8 @@ namespace SlimDX.Direct3D9
         {
             return true;
         }
+
+        public void Dispose() { }
     }
 
     public class AdapterInformation
@@ -79,16 +82,37 @@ namespace SlimDX.Direct3D9
         /// <summary>Not in SlimDX: a plain record of the draws received, one line each, for tests to read.</summary>
         public readonly List<string> Drawn = new List<string>();
 
+        private Viewport viewport;
+        private int backBufferWidth, backBufferHeight;
+
         public Device(Direct3D direct3D, int adapter, DeviceType deviceType, IntPtr controlHandle, CreateFlags createFlags, PresentParameters presentParameters)
         {
+            Reset(presentParameters);
         }
 
-        public Viewport Viewport { get; set; }
+        /// <summary>As in Direct3D, a viewport reaching past the back buffer is refused.</summary>
+        public Viewport Viewport
+        {
+            get { return viewport; }
+            set
+            {
+                if (value.X + value.Width > backBufferWidth || value.Y + value.Height > backBufferHeight)
+                {
+                    throw new InvalidOperationException("D3DERR_INVALIDCALL: viewport larger than the back buffer");
+                }
+                viewport = value;
+            }
+        }
         public VertexFormat VertexFormat { get; set; }
         public IndexBuffer Indices { get; set; }
 
         public Result TestCooperativeLevel() { return ResultCode.Success; }
-        public Result Reset(PresentParameters presentParameters) { return ResultCode.Success; }
+        public Result Reset(PresentParameters presentParameters)
+        {
+            backBufferWidth = presentParameters.BackBufferWidth;
+            backBufferHeight = presentParameters.BackBufferHeight;
+            return ResultCode.Success;
+        }
 
         public void SetRenderState<T>(RenderState state, T value) where T : struct
         {
@@ -326,7 +350,7 @@ namespace SlimDX.Direct3D9
     public enum Cull { None = 1 }
     public enum BlendOperation { Add = 1 }
     public enum SamplerState { MagFilter = 5, MinFilter = 6, MipFilter = 7, MipMapLodBias = 8, MaxMipLevel = 9, MaxAnisotropy = 10 }
-    public enum TextureFilter { None = 0, Linear = 2 }
+    public enum TextureFilter { None = 0, Point = 1, Linear = 2 }
     public enum ClearFlags { Target = 1 }
     public enum TransformState { View = 2, Projection = 3, World = 256 }
     public enum PrimitiveType { LineList = 2, TriangleList = 4 }

@@ -60,6 +60,7 @@ public sealed class AudioFolder : IDisposable
             Path.Combine(Application.StartupPath, "assets", "sfx", "audio.txt"),
             Path.Combine("Assets", "SFX", "SFX.resources"),
             Path.Combine(sfx, "folder.wav"), Path.Combine(sfx, "music.mp3"), Path.Combine(sfx, "short.mp3"),
+            Path.Combine(sfx, "short48k.mp3"),
         };
         File.WriteAllText(written[0], AudioTxt);
         using (ResourceWriter pack = new ResourceWriter(written[1]))
@@ -71,10 +72,12 @@ public sealed class AudioFolder : IDisposable
         File.WriteAllBytes(written[2], Wav(44100, 0.5));
         File.WriteAllBytes(written[3], Mp3(200));
         File.WriteAllBytes(written[4], Mp3(4));
+        File.WriteAllBytes(written[5], Mp3(4, 0x94, 384));
     }
 
     public string Music { get { return written[3]; } }
     public string ShortMusic { get { return written[4]; } }
+    public string ShortMusic48k { get { return written[5]; } }
 
     /// <summary>16-bit mono silence.</summary>
     private static byte[] Wav(int rate, double seconds)
@@ -89,15 +92,18 @@ public sealed class AudioFolder : IDisposable
         }
     }
 
-    /// <summary>MPEG-1 Layer III frames, 128 kbit/s, 44.1 kHz stereo: 417 bytes and 1152 samples each.</summary>
-    private static byte[] Mp3(int frames)
+    /// <summary>
+    /// MPEG-1 Layer III frames, 128 kbit/s stereo, 1152 samples each: 417 bytes at 44.1 kHz, or 384 at
+    /// 48 kHz (rate bits 0x94).
+    /// </summary>
+    private static byte[] Mp3(int frames, byte rateBits = 0x90, int frameLength = 417)
     {
-        byte[] data = new byte[417 * frames];
-        for (int i = 0; i < data.Length; i += 417)
+        byte[] data = new byte[frameLength * frames];
+        for (int i = 0; i < data.Length; i += frameLength)
         {
             data[i] = 0xFF;
             data[i + 1] = 0xFB;
-            data[i + 2] = 0x90;
+            data[i + 2] = rateBits;
         }
         return data;
     }

@@ -134,6 +134,14 @@ public class AudioTests : IDisposable
     }
 
     [Fact]
+    public void A48kHzTrackJoinsTheMixerBesideAnEffectAndPlaysThrough()
+    {
+        audio.Play("click");
+        audio.playMp3(folder.ShortMusic48k, 0.5f, Audio.MP3_MUSIC);
+        Assert.True(AudioFolder.Within(() => !audio.isMP3Playing(Audio.MP3_MUSIC)));
+    }
+
+    [Fact]
     public void UnloadUnplayingSoundsDropsFinishedEffectsAndKeepsPlayingOnes()
     {
         audio.createSFXData("folder.wav", null);

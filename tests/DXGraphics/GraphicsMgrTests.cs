@@ -43,20 +43,20 @@ public class GraphicsMgrTests : IDisposable
     }
 
     [Fact]
-    public void AfterResizeTheViewportFollowsAtOnceAndDrawingWaitsForTheResetOnTheFifthFrame()
+    public void AfterGrowingTheDeviceViewportFollowsWithTheResetAndDrawingWaitsForItOnTheFifthFrame()
     {
         int calls = 0;
         gfx.initRenderCallback(() => calls++);
-        host.ClientSize = new Size(200, 150);
+        host.ClientSize = new Size(500, 350);
 
         gfx.resizeWindow();
 
         Assert.Equal(host.Width, gfx.ViewportWidth);
-        Assert.Equal(host.Height, gfx.D3DDevice.Viewport.Height);
         for (int frame = 1; frame <= 5; frame++)
         {
             gfx.render(true);
         }
+        Assert.Equal(host.Height, gfx.D3DDevice.Viewport.Height);
         Assert.Equal(0, calls);
         gfx.render(true);
         Assert.Equal(1, calls);

@@ -99,6 +99,26 @@ public class ShrunkImageTests
     }
 
     [Fact]
+    public void A24BitFileIsOpaqueAndKeptWholeAndABlankImageShrinksToOnePixel()
+    {
+        using (TempAssets assets = new TempAssets())
+        {
+            Bitmap rgb = new Bitmap(5, 3, PixelFormat.Format24bppRgb);
+            rgb.SetPixel(2, 1, Color.Red);
+            rgb.Save(assets.PathOf("rgb.bmp"), ImageFormat.Bmp);
+
+            ShrunkImage.Start(154, 500);
+            ShrunkImage whole = ShrunkImage.FromFile(assets.PathOf("rgb.bmp"));
+            ShrunkImage blank = ShrunkImage.FromImage(TempAssets.Filled(6, 4, Color.Transparent));
+            ShrunkImage.Stop();
+
+            Assert.Equal(new Rectangle(0, 0, 5, 3), whole.Dest);
+            Assert.Equal(Color.Red.ToArgb(), ((Bitmap)whole.image).GetPixel(2, 1).ToArgb());
+            Assert.Equal(new Size(1, 1), blank.image.Size);
+        }
+    }
+
+    [Fact]
     public void AnOpaqueTopLeftMarkerPixelDoesNotStopTheTrim()
     {
         Bitmap icon = TempAssets.Filled(6, 6, Color.Transparent);

@@ -10,7 +10,7 @@ public class UVSpriteLoaderTests
 {
     static readonly TextureAreaData[] Areas =
     {
-        TempAssets.Area("walk", 0, 0, 4, 4), TempAssets.Area("", 4, 0, 4, 4), TempAssets.Area("run", 8, 0, 2, 3), TempAssets.Area("", 10, 0, 6, 5),
+        TempAssets.Area("walk", 0, 0, 4, 4), TempAssets.Area("", 4, 0, 4, 4), TempAssets.Area("run", 8, 0, 2, 3), TempAssets.Area(null, 10, 0, 6, 5),
     };
 
     [Fact]
@@ -150,7 +150,7 @@ public class UVImageLoaderTests
     public void OriginalLoaderTagsPointAtTaggedSpritesAndWrapPastTheEnd()
     {
         UVSpriteLoaderOriginal loader = new UVSpriteLoaderOriginal();
-        loader.loadUVData(TempAssets.UVXml("s.png", TempAssets.Area("", 0, 0, 1, 1), TempAssets.Area("a", 1, 0, 2, 2), TempAssets.Area("b", 3, 0, 3, 3)));
+        loader.loadUVData(TempAssets.UVXml("s.png", TempAssets.Area(null, 0, 0, 1, 1), TempAssets.Area("a", 1, 0, 2, 2), TempAssets.Area("b", 3, 0, 3, 3)));
 
         Rectangle rect;
         loader.GetSpriteXYdata(2, 0, out rect);
