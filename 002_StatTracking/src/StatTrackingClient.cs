@@ -142,6 +142,9 @@ namespace StatTracking
 				case 16:
 					newReport = new Report_Village_Tab_Press();
 					break;
+				case 17:
+					newReport = new Report_Toggle_White_TextBox();
+					break;
 				case 18:
 					newReport = new Report_FacebookShare();
 					break;

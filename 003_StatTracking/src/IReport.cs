@@ -696,6 +696,7 @@ namespace StatTracking
 				case TriggerTypeID.ClosePremiumAdvert:
 					if(_NewAdvert)
 					{
+						_NewAdvert = false;
 						this._FinalData.GenericData[0] = (bool)value?1:0;
 						this._FinalData.CompletionTime = DateTime.UtcNow;
 						CompleteReport();
@@ -758,12 +759,9 @@ namespace StatTracking
 	{
 		private bool originalValue;
 
-		/// <summary>
-		/// No report type is set, so the type stays NONE and the base CompleteReport returns
-		/// without sending.
-		/// </summary>
 		public Report_Toggle_White_TextBox() : base()
 		{
+			ReportType(ReportTypeID.TOGGLE_WHITE_TEXTBOX);
 		}
 		public override bool Trigger(int type, object value)
 		{

@@ -124,11 +124,11 @@ public class StatTrackingClientTests
 	}
 
 	[Fact]
-	public void WhiteTextBoxAndUnknownTypesAreNeverSent()
+	public void AChangedWhiteTextBoxIsSentAndUnknownTypesAreNot()
 	{
 		// the stand-in lists types 17 and 99 as active
 		_Service.Trigger(TriggerTypeID.OpenOptionsPopup, false, TriggerTypeID.CloseOptionsPopup, true);
-		Assert.Empty(_Service.Send());
+		Assert.Equal(new List<string> { "17 1 0 0 0 0" }, _Service.Send());
 	}
 
 	[Fact]
