@@ -5,6 +5,7 @@ using System.IO;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Messaging;
+using System.Threading;
 
 using CustomSinks;
 using CommonTypes;
@@ -37,13 +38,13 @@ namespace CompressedSink
         protected override void ProcessRequest(IMessage message, ITransportHeaders headers, ref Stream stream, ref Object state)
         {
             // Counted before stripping, so rawDataSent minus realDataSent is the size saved.
-            rawDataSent += (int)stream.Length;
-            packetsSent++;
+            Interlocked.Add(ref rawDataSent, (int)stream.Length);
+            Interlocked.Increment(ref packetsSent);
 
             //Strip out useless sections of the stream first and update the
             //headers accordingly.
             stream = encryptionHelper.StripStream(stream, true);
-            realDataSent += (int)stream.Length;
+            Interlocked.Add(ref realDataSent, (int)stream.Length);
         }
 
         /// <summary>
@@ -52,22 +53,22 @@ namespace CompressedSink
         /// </summary>
         protected override void ProcessResponse(IMessage message, ITransportHeaders headers, ref Stream stream, Object state)
         {
-            rawDataReceived += (int)stream.Length;
-            packetsReceived++;
+            Interlocked.Add(ref rawDataReceived, (int)stream.Length);
+            Interlocked.Increment(ref packetsReceived);
 
             //Decompress the stream if it is compressed.
             if (headers["Compd"] != null)
             {
                 stream = encryptionHelper.Decompress(stream);
             }
-            midDataReceived += (int)stream.Length;
+            Interlocked.Add(ref midDataReceived, (int)stream.Length);
 
             //Reconstruct the stream if it has been stripped.
             if (headers["Compd2"] != null)
             {
                 stream = encryptionHelper.RebuildStream(stream, false);
             }
-            realDataReceived += (int)stream.Length;
+            Interlocked.Add(ref realDataReceived, (int)stream.Length);
 
             //Check for errors
             byte[] buf = new byte[200];
