@@ -149,7 +149,7 @@ namespace Stronghold.ShieldClient
 				if (XML == null)
 				{
 					XML = new XmlDocument();
-					XML.LoadXml(parse().ToString());
+					XML.LoadXml(BISON != null ? parse().ToString() : xmlSource);
 				}
 
 				Document = Svg.SvgDocument.Open(XML);

@@ -114,7 +114,11 @@ namespace Stronghold.ShieldClient
 					request.BeginGetResponse(new AsyncCallback(RespWorldCallback), rs);
 				}catch(Exception ex)
 				{
-
+					areWorldShieldsDownloading = false;
+					if (asyncCallback != null)
+					{
+						asyncCallback.Invoke();
+					}
 				}
 			}
 		} 
@@ -294,6 +298,7 @@ namespace Stronghold.ShieldClient
 				{
 					// The callback still runs on failure so the caller is not left waiting.
 					errorString = ex.Message; 
+					isPlayerShieldDownloading = false;
 					if (asyncCallback != null)
 					{
 						asyncCallback.Invoke();

@@ -128,6 +128,27 @@ public class ShieldFactoryTests
     }
 
     [Fact]
+    public void WorldRequestThatCannotStartStillCallsBackAndLetsTheNextOneRun()
+    {
+        server.Put("world/17.bin", Record(7, Plain(1, 9)));
+        var factory = new ShieldFactory();
+        string address = constants.URL_worldbin;
+        constants.URL_worldbin = "no scheme/";
+        try
+        {
+            Wait(callback => factory.downloadWorldShieldsAsync(17, callback));
+        }
+        finally
+        {
+            constants.URL_worldbin = address;
+        }
+        Assert.False(factory.WorldAvailable);
+
+        Wait(callback => factory.downloadWorldShieldsAsync(17, callback));
+        Assert.True(factory.isWorldShieldAvailable(7));
+    }
+
+    [Fact]
     public void ClearingLetsTheNextDownloadFetchAgain()
     {
         server.Put("world/16.bin", Record(7, Plain(1, 9)));

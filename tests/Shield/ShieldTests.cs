@@ -81,6 +81,15 @@ public class ShieldTests
     }
 
     [Fact]
+    public void ShieldFromSvgTextRendersThroughTheScaleOverload()
+    {
+        Bitmap bitmap = new Shield(new Shield(Plain(1, 9)).getString()).Render(1f, 1f, 1f, 1f);
+
+        Assert.Equal(new Size(400, 440), bitmap.Size);
+        Assert.Equal(Color.FromArgb(255, 255, 12, 0), bitmap.GetPixel(200, 220));
+    }
+
+    [Fact]
     public void BadShieldRendersTheDummyShield()
     {
         Bitmap bitmap = new Shield(new byte[] { 0, 0, 0, 0, 1, 0 }).Render(100, 110, 400, 440);
