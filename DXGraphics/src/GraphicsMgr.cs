@@ -100,7 +100,7 @@ namespace DXGraphics
         Texture pbDestTex;
         System.Drawing.Bitmap pbBMP;
         public System.Drawing.Point pbLocation;
-        DataRectangle pbGS;
+        DataRectangle pbLockedRect;
 
         bool m_inSprites;
 
@@ -711,7 +711,7 @@ namespace DXGraphics
         }
 
         System.Drawing.Bitmap bmp;
-        DataRectangle gs;
+        DataRectangle lockedRect;
         int lockErrors = 0;
 
         public System.Drawing.Graphics createDXOverlayTexture(System.Drawing.Size sourceSize)
@@ -729,7 +729,7 @@ namespace DXGraphics
             {
                 // The texture stays locked from here until renderDXOverlayTexture. Every call that
                 // returns a Graphics must be followed by that call with it.
-                gs = destTex.LockRectangle(0, LockFlags.None);
+                lockedRect = destTex.LockRectangle(0, LockFlags.None);
             }
             catch (Exception)
             {
@@ -799,7 +799,7 @@ namespace DXGraphics
                 byte* dest;
                 byte* src;
 
-                System.IntPtr temp = gs.Data.DataPointer;
+                System.IntPtr temp = lockedRect.Data.DataPointer;
 
                 dest = (byte*)temp.ToPointer();
                 src = (byte*)bd.Scan0.ToPointer();
@@ -811,7 +811,7 @@ namespace DXGraphics
                     // Each row copies overlayRect.Width * 4 bytes.
                     for (int xi = 0; xi < overlayRect.Width * 4; xi++)
                     {
-                        dest[(gs.Pitch * yi) + xi] = src[(yi * bd.Stride) + xi];
+                        dest[(lockedRect.Pitch * yi) + xi] = src[(yi * bd.Stride) + xi];
                     }
                 }
 
@@ -838,7 +838,7 @@ namespace DXGraphics
 
             try
             {
-                pbGS = pbDestTex.LockRectangle(0, LockFlags.None);
+                pbLockedRect = pbDestTex.LockRectangle(0, LockFlags.None);
             }
             catch (Exception)
             {
@@ -901,7 +901,7 @@ namespace DXGraphics
                 byte* dest;
                 byte* src;
 
-                System.IntPtr temp = pbGS.Data.DataPointer;
+                System.IntPtr temp = pbLockedRect.Data.DataPointer;
 
                 dest = (byte*)temp.ToPointer();
                 src = (byte*)bd.Scan0.ToPointer();
@@ -911,7 +911,7 @@ namespace DXGraphics
                 {
                     for (int xi = 0; xi < pbOverlayRect.Width * 4; xi++)
                     {
-                        dest[(pbGS.Pitch * yi) + xi] = src[(yi * bd.Stride) + xi];
+                        dest[(pbLockedRect.Pitch * yi) + xi] = src[(yi * bd.Stride) + xi];
                     }
                 }
 
