@@ -1403,11 +1403,11 @@ namespace DXGraphics
             // directions that agree to within about one unit in a hundred count as one line.
             // Example: (0,0), (10,10), (20,20.05) gives A = (-70,-70) and B = (70,70), which
             // counts as in line.
-            float ab = (float)FastSqrt((p1.X - p2.X) * (p1.X - p2.X) + (p1.Y - p2.Y) * (p1.Y - p2.Y)) / 100f;
+            float ab = FastSqrt((p1.X - p2.X) * (p1.X - p2.X) + (p1.Y - p2.Y) * (p1.Y - p2.Y)) / 100f;
             int Ax = (int)((p1.X - p2.X) / ab);
             int Ay = (int)((p1.Y - p2.Y) / ab);
 
-            float bc = (float)FastSqrt((p3.X - p2.X) * (p3.X - p2.X) + (p3.Y - p2.Y) * (p3.Y - p2.Y)) / 100f;
+            float bc = FastSqrt((p3.X - p2.X) * (p3.X - p2.X) + (p3.Y - p2.Y) * (p3.Y - p2.Y)) / 100f;
             int Bx = (int)((p3.X - p2.X) / bc);
             int By = (int)((p3.Y - p2.Y) / bc);
 
@@ -1495,14 +1495,14 @@ namespace DXGraphics
             currentLine.X = p1.X - p2.X;
             currentLine.Y = p1.Y - p2.Y;
 
-            float sqrt = (float)FastSqrt(currentLine.X * currentLine.X + currentLine.Y * currentLine.Y);
+            float sqrt = FastSqrt(currentLine.X * currentLine.X + currentLine.Y * currentLine.Y);
             currentLine.X /= sqrt;
             currentLine.Y /= sqrt;
 
             PointF nextLine = new PointF();
             nextLine.X = p3.X - center.X;
             nextLine.Y = p3.Y - center.Y;
-            sqrt = (float)FastSqrt(nextLine.X * nextLine.X + nextLine.Y * nextLine.Y);
+            sqrt = FastSqrt(nextLine.X * nextLine.X + nextLine.Y * nextLine.Y);
             nextLine.X /= sqrt;
             nextLine.Y /= sqrt;
 
@@ -2200,12 +2200,12 @@ namespace DXGraphics
         //Draws rotated textures - Rescales from original size to new size as specified
         public void Draw2D(Texture tex, System.Drawing.Rectangle srcRect, SizeF size, PointF rotationalCenter, float rotateAngle, PointF renderPos, System.Drawing.Color color)
         {
-            Vector3 position = new Vector3((float)renderPos.X, (float)renderPos.Y, 0f);
+            Vector3 position = new Vector3(renderPos.X, renderPos.Y, 0f);
             Vector3 rotationCenter = new Vector3(0 - rotationalCenter.X, 0 - rotationalCenter.Y, 0);
 
             // Weird scaling thing, this means that changeable texture size doesn't require own image.
-            float scaleX = (float)size.Width / srcRect.Width;
-            float scaleY = (float)size.Height / srcRect.Height;
+            float scaleX = size.Width / srcRect.Width;
+            float scaleY = size.Height / srcRect.Height;
 
             // Row-vector order: move the rotation center to the origin, rotate about Z by
             // rotateAngle in radians, scale, then move to renderPos. Scaling comes after rotation,
@@ -2220,12 +2220,12 @@ namespace DXGraphics
         //Draws textures - Rescales from original size to new size as specified
         public void Draw2D(Texture tex, System.Drawing.Rectangle srcRect, System.Drawing.SizeF size, System.Drawing.PointF renderPos, System.Drawing.Color color)
         {
-            Vector3 position = new Vector3((float)renderPos.X, (float)renderPos.Y, 0f);
+            Vector3 position = new Vector3(renderPos.X, renderPos.Y, 0f);
             Vector3 rotationCenter = new Vector3(0, 0, 0);
 
             // Weird scaling thing, this means that changeable texture size doesn't require own image.
-            float scaleX = (float)size.Width / srcRect.Width;
-            float scaleY = (float)size.Height / srcRect.Height;
+            float scaleX = size.Width / srcRect.Width;
+            float scaleY = size.Height / srcRect.Height;
 
             DXSprite.Transform = Matrix.Scaling(scaleX, scaleY, 0) * Matrix.Translation(position);
             DXSprite.Draw(tex, srcRect, new SlimDX.Color4(color));
