@@ -799,9 +799,7 @@ namespace DXGraphics
                 byte* dest;
                 byte* src;
 
-                System.IntPtr temp = lockedRect.Data.DataPointer;
-
-                dest = (byte*)temp.ToPointer();
+                dest = (byte*)lockedRect.Data.DataPointer.ToPointer();
                 src = (byte*)bd.Scan0.ToPointer();
 
                 //Copy to locked texture area
@@ -901,9 +899,7 @@ namespace DXGraphics
                 byte* dest;
                 byte* src;
 
-                System.IntPtr temp = pbLockedRect.Data.DataPointer;
-
-                dest = (byte*)temp.ToPointer();
+                dest = (byte*)pbLockedRect.Data.DataPointer.ToPointer();
                 src = (byte*)bd.Scan0.ToPointer();
 
                 //Copy to locked texture area
@@ -1215,9 +1211,7 @@ namespace DXGraphics
             }
 
             TextureInfo ti = loadedTextures[textureID];
-            ImageInformation ii = ti.imageinfo;
-
-            return ii;
+            return ti.imageinfo;
         }
 
         public UVSpriteLoader getSpriteLoader(int textureID, ref int TagID)
@@ -1238,9 +1232,7 @@ namespace DXGraphics
             }
 
             TextureInfo ti = loadedTextures[textureID];
-            UVSpriteLoader sl = ti.spriteLoader;
-
-            return sl;
+            return ti.spriteLoader;
         }
 
         public UVSpriteLoader getSpriteLoader(int textureID)
@@ -1251,9 +1243,7 @@ namespace DXGraphics
             }
 
             TextureInfo ti = loadedTextures[textureID];
-            UVSpriteLoader sl = ti.spriteLoader;
-
-            return sl;
+            return ti.spriteLoader;
         }
 
         /// <summary>
