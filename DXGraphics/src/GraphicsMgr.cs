@@ -1823,7 +1823,7 @@ namespace DXGraphics
 
         PointF findIntersection(PointF p1, PointF p2, PointF p3, PointF p4)
         {
-            float dETD1;
+            float determinant;
             float ABMult;
             float CDMult;
 
@@ -1848,10 +1848,10 @@ namespace DXGraphics
             diffAY = p1.Y - p3.Y;
 
             // Intersection of line p1–p2 with line p3–p4 from 2D cross products; ABMult is the
-            // parameter along p1–p2. Parallel lines make dETD1 zero and the result non-finite.
-            dETD1 = projectVectorCY * projectVectorAX - projectVectorCX * projectVectorAY;
-            ABMult = (projectVectorCX * diffAY - projectVectorCY * diffAX) / dETD1;
-            CDMult = (projectVectorAX * diffAY - projectVectorAY * diffAX) / dETD1;
+            // parameter along p1–p2. Parallel lines make determinant zero and the result non-finite.
+            determinant = projectVectorCY * projectVectorAX - projectVectorCX * projectVectorAY;
+            ABMult = (projectVectorCX * diffAY - projectVectorCY * diffAX) / determinant;
+            CDMult = (projectVectorAX * diffAY - projectVectorAY * diffAX) / determinant;
             x = p1.X + ABMult * projectVectorAX;
             y = p1.Y + ABMult * projectVectorAY;
 
