@@ -18,23 +18,23 @@ namespace DXGraphics
         {
             dt = (int)Math.Floor(scale * dt);
             Position.X = (float)(this.A * Math.Sin(2 * Math.PI * f * t + theta));
-            float tmp = Math.Abs((float)Math.Cos(2 * Math.PI * f * t + theta));
-            if (tmp < 0.6f) tmp = 0.6f;
+            float fallRate = Math.Abs((float)Math.Cos(2 * Math.PI * f * t + theta));
+            if (fallRate < 0.6f) fallRate = 0.6f;
             StartPosition.X += (float)windspeed * scale;
             Position.X += StartPosition.X;
 
             this.t += dt / (50000f);
-            this.Position.Y += (dt / (50000f)) * tmp;
+            this.Position.Y += (dt / (50000f)) * fallRate;
         }
 
-        public static SnowParticle Create(Vector3 start, double a, double f, double t, float s)
+        public static SnowParticle Create(Vector3 start, double a, double f, double theta, float s)
         {
             SnowParticle sp = new SnowParticle();
             sp.StartPosition = start;
             sp.Position = start;
             sp.A = a;
             sp.f = f;
-            sp.theta = t;
+            sp.theta = theta;
             sp.scale = s;
             return sp;
         }
