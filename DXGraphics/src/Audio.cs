@@ -368,7 +368,7 @@ namespace DXGraphics
                                             // A non-numeric percentage throws, which ends loading
                                             // through the outer catch and leaves later lines
                                             // unread.
-                                            tempVG.volume = ((float)Convert.ToInt32(validParts[1]) / 100f);
+                                            tempVG.volume = (Convert.ToInt32(validParts[1]) / 100f);
                                             volumeGroupsDictionary[tempVG.tag] = tempVG;
                                         }
                                         break;
@@ -388,7 +388,7 @@ namespace DXGraphics
 
                                                 if (validParts.Count >= 4)
                                                 {
-                                                    tempST.volume = ((float)Convert.ToInt32(validParts[3]) / 100f);
+                                                    tempST.volume = (Convert.ToInt32(validParts[3]) / 100f);
                                                 }
                                             }
                                             soundTagsDictionary[tempST.tag] = tempST;
@@ -415,7 +415,7 @@ namespace DXGraphics
 
                                                     if (validParts.Count >= 4)
                                                     {
-                                                        tempS.volume = ((float)Convert.ToInt32(validParts[3]) / 100f);
+                                                        tempS.volume = (Convert.ToInt32(validParts[3]) / 100f);
                                                     }
                                                 }
                                             }
@@ -428,7 +428,7 @@ namespace DXGraphics
                                                 // ignored.
                                                 if (validParts.Count == 3)
                                                 {
-                                                    tempS.volume = ((float)Convert.ToInt32(validParts[2]) / 100f);
+                                                    tempS.volume = (Convert.ToInt32(validParts[2]) / 100f);
                                                 }
                                             }
                                             soundsDictionary[tempS.tag] = tempS;
@@ -558,17 +558,17 @@ namespace DXGraphics
             // ambient channel, all others the effects channel.
             if ((tag.ToLowerInvariant() == "volumeonly_rank") || (tag.ToLowerInvariant() == "volumeonly_battle"))
             {
-                MP3Data data = (MP3Data)mp3Data[Audio.MP3_SFX];
+                MP3Data data = mp3Data[Audio.MP3_SFX];
                 volume *= data.masterMP3Volume;
             }
             else if (tag.ToLowerInvariant() == "volumeonly_environment")
             {
-                MP3Data data = (MP3Data)mp3Data[Audio.MP3_ENVIRONMENT];
+                MP3Data data = mp3Data[Audio.MP3_ENVIRONMENT];
                 volume *= data.masterMP3Volume;
             }
             else
             {
-                MP3Data data = (MP3Data)mp3Data[Audio.MP3_SFX];
+                MP3Data data = mp3Data[Audio.MP3_SFX];
                 volume *= data.masterMP3Volume;
             }
 
@@ -698,7 +698,7 @@ namespace DXGraphics
             // without a range check.
             if ((soundCreated) && (channel < mp3Data.Length))
             {
-                MP3Data data = (MP3Data)mp3Data[channel];
+                MP3Data data = mp3Data[channel];
                 if (data.mp3Stream != null)
                 {
                     stopMp3(channel);
@@ -732,7 +732,7 @@ namespace DXGraphics
 
         public void setSFXMasterVolume(float masterVolume)
         {
-            MP3Data data = (MP3Data)mp3Data[MP3_SFX];
+            MP3Data data = mp3Data[MP3_SFX];
             // The effects master also scales every effect still playing, which is recomputed from
             // its remembered tag.
             if (data.masterMP3Volume != masterVolume)
@@ -750,7 +750,7 @@ namespace DXGraphics
 
         public void setEnvironmentalMasterVolume(float masterVolume)
         {
-            MP3Data data = (MP3Data)mp3Data[MP3_ENVIRONMENT];
+            MP3Data data = mp3Data[MP3_ENVIRONMENT];
             if (data.masterMP3Volume != masterVolume)
             {
                 setMP3MasterVolume(masterVolume, MP3_ENVIRONMENT);
@@ -759,13 +759,13 @@ namespace DXGraphics
 
         public float getMP3Volume(int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             return data.masterMP3Volume;
         }
 
         public float getCurrentMP3Volume(int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             if (data.mp3Stream != null)
             {
                 return data.mp3Stream.Volume;
@@ -776,7 +776,7 @@ namespace DXGraphics
 
         public void setCurrentMP3Volume(float volume, int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             if (data.mp3Stream != null)
             {
                 // Sets the stream volume directly without changing currentMp3Volume, so a later
@@ -787,12 +787,12 @@ namespace DXGraphics
 
         public void setMP3MasterVolume(float masterVolume, int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
 
             data.masterMP3Volume = masterVolume;
             if (isMP3Playing(channel) || isMP3Paused(channel))
             {
-                data=(MP3Data)mp3Data[channel];
+                data=mp3Data[channel];
                 data.mp3Stream.Volume = data.currentMp3Volume * data.masterMP3Volume;
             }
         }
@@ -801,7 +801,7 @@ namespace DXGraphics
         {
             if ((soundCreated) && (channel < mp3Data.Length))
             {
-                MP3Data data = (MP3Data)mp3Data[channel];
+                MP3Data data = mp3Data[channel];
                 if ((data.mp3Stream != null)&&(data.mp3Stream.Position<data.mp3Stream.Length))
                 {
                     return true;
@@ -812,7 +812,7 @@ namespace DXGraphics
 
         public void stopMp3(int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             if (data.mp3Stream != null)
             {
                 mixer.RemoveInputStream(data.mp3Stream);
@@ -827,7 +827,7 @@ namespace DXGraphics
         /// </summary>
         public void pauseMp3(int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             if ((data.mp3Stream != null)&&(!data.mp3Paused))
             {
                 data.mp3Paused = true;
@@ -838,7 +838,7 @@ namespace DXGraphics
 
         public void resumeMp3(int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             if (data.mp3Paused)
             {
                 if (data.mp3Stream != null)
@@ -851,7 +851,7 @@ namespace DXGraphics
 
         public bool isMP3Paused(int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             if ((data.mp3Stream != null)&&(data.mp3Paused))
             {
                 return true;
