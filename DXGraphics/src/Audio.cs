@@ -646,9 +646,7 @@ namespace DXGraphics
                 {
                     stream = sfxLoader.LoadSFXMP3(resourceBaseFilename);
                 }
-                AudioSample audioStream = new AudioSample(stream, isWav);
-
-                return (audioStream);
+                return new AudioSample(stream, isWav);
             }
             catch (Exception) { }
             return null;
@@ -669,9 +667,7 @@ namespace DXGraphics
 
                 MemoryStream ms = new MemoryStream(buffer);
 
-                AudioSample audioStream = new AudioSample(ms, filename.ToLower().Contains(".wav"));
-
-                return (audioStream);
+                return new AudioSample(ms, filename.ToLower().Contains(".wav"));
             }
             catch (Exception) { }
             return null;
