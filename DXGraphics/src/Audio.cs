@@ -1012,8 +1012,6 @@ namespace DXGraphics
 
             System.Drawing.Graphics sourceImageGraphics = System.Drawing.Graphics.FromImage(sourceImage);
 
-            int sourceImageWidth = sourceImage.Width;
-            int sourceImageHeight = sourceImage.Height;
             ArrayList spriteList = uvLoader.getSpriteList();
 
             List<System.Drawing.Image> images = new List<System.Drawing.Image>();
@@ -1029,8 +1027,7 @@ namespace DXGraphics
                 g.DrawImage(sourceImage, destBounds, cropBounds, System.Drawing.GraphicsUnit.Pixel);
 
                 g.Dispose();
-                System.Drawing.Image imgsave = tmp;
-                images.Add(imgsave);
+                images.Add(tmp);
             }
 
             sourceImageGraphics.Dispose();
@@ -1052,8 +1049,6 @@ namespace DXGraphics
 
             System.Drawing.Graphics sourceImageGraphics = System.Drawing.Graphics.FromImage(sourceImageBitmap);
 
-            int sourceImageWidth = sourceImageBitmap.Width;
-            int sourceImageHeight = sourceImageBitmap.Height;
             ArrayList spriteList = uvLoader.getSpriteList();
 
             List<System.Drawing.Image> images = new List<System.Drawing.Image>();
@@ -1069,8 +1064,7 @@ namespace DXGraphics
                 g.DrawImage(sourceImageBitmap, destBounds, cropBounds, System.Drawing.GraphicsUnit.Pixel);
 
                 g.Dispose();
-                System.Drawing.Image imgsave = tmp;
-                images.Add(imgsave);
+                images.Add(tmp);
             }
 
             sourceImageGraphics.Dispose();
