@@ -344,11 +344,11 @@ namespace DXGraphics
                             List<string> validParts = new List<string>();
                             foreach (string val in parts)
                             {
-                                int numNum = 0;
+                                int digit = 0;
                                 // Single-character tokens are kept only if they are digits, so a
                                 // stray one-letter token is dropped while a volume such as 5
                                 // survives. Empty tokens from repeated separators are dropped too.
-                                if ((val.Length > 1) || ((val.Length == 1) && (int.TryParse(val, out numNum))))
+                                if ((val.Length > 1) || ((val.Length == 1) && (int.TryParse(val, out digit))))
                                 {
                                     validParts.Add(val);
                                 }
@@ -405,10 +405,10 @@ namespace DXGraphics
                                             AUDIO_Sound tempS = new AUDIO_Sound();
                                             tempS.tag = validParts[0].ToLowerInvariant();
 
-                                            string temp = validParts[1].ToLowerInvariant();
-                                            if ((temp.Contains(".wav")) || (temp.Contains(".mp3")))
+                                            string fileOrTag = validParts[1].ToLowerInvariant();
+                                            if ((fileOrTag.Contains(".wav")) || (fileOrTag.Contains(".mp3")))
                                             {
-                                                tempS.filename = temp;
+                                                tempS.filename = fileOrTag;
                                                 if (validParts.Count >= 3)
                                                 {
                                                     tempS.volumegroup = validParts[2].ToLowerInvariant();
@@ -421,7 +421,7 @@ namespace DXGraphics
                                             }
                                             else
                                             {
-                                                tempS.soundtag = temp;
+                                                tempS.soundtag = fileOrTag;
 
                                                 // A sound that refers to a tag takes only a
                                                 // percentage as its third token; a fourth token is
