@@ -1019,15 +1019,15 @@ namespace DXGraphics
             //copy each frame
             foreach (TextureAreaDataOriginal tad in spriteList)
             {
-                System.Drawing.Bitmap tmp = new System.Drawing.Bitmap(tad.width, tad.height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(tmp);
+                System.Drawing.Bitmap frame = new System.Drawing.Bitmap(tad.width, tad.height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(frame);
 
                 System.Drawing.Rectangle cropBounds = new System.Drawing.Rectangle(tad.xOfset, tad.yOfset, tad.width, tad.height);
                 System.Drawing.Rectangle destBounds = new System.Drawing.Rectangle(0, 0, tad.width, tad.height);
                 g.DrawImage(sourceImage, destBounds, cropBounds, System.Drawing.GraphicsUnit.Pixel);
 
                 g.Dispose();
-                images.Add(tmp);
+                images.Add(frame);
             }
 
             sourceImageGraphics.Dispose();
@@ -1056,15 +1056,15 @@ namespace DXGraphics
             //copy each frame
             foreach (TextureAreaDataOriginal tad in spriteList)
             {
-                System.Drawing.Bitmap tmp = new System.Drawing.Bitmap(tad.width, tad.height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(tmp);
+                System.Drawing.Bitmap frame = new System.Drawing.Bitmap(tad.width, tad.height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(frame);
 
                 System.Drawing.Rectangle cropBounds = new System.Drawing.Rectangle(tad.xOfset, tad.yOfset, tad.width, tad.height);
                 System.Drawing.Rectangle destBounds = new System.Drawing.Rectangle(0, 0, tad.width, tad.height);
                 g.DrawImage(sourceImageBitmap, destBounds, cropBounds, System.Drawing.GraphicsUnit.Pixel);
 
                 g.Dispose();
-                images.Add(tmp);
+                images.Add(frame);
             }
 
             sourceImageGraphics.Dispose();
