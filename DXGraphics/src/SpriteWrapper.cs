@@ -790,7 +790,7 @@ namespace DXGraphics
             decimal t = curTime - m_lastTime;
             // The animation counts as finished once the elapsed ticks reach the frame count. A
             // looping animation keeps wrapping in Update regardless of this check.
-            decimal currentTick = (decimal)((curTime - m_lastTime) / m_frameRate);
+            decimal currentTick = (curTime - m_lastTime) / m_frameRate;
 
             if (currentTick >= m_numAnimFrames)
             {
@@ -956,7 +956,7 @@ namespace DXGraphics
                 // The frame index comes from elapsed time, not from a per-call counter, so skipped
                 // Update calls do not slow the animation down. Example: 130 ms elapsed at 25 ms
                 // per frame with 4 frames gives 5.2, then 1.2 after the modulo, so frame 1.
-                decimal currentTick = (decimal)((curTime - m_lastTime) / m_frameRate);
+                decimal currentTick = (curTime - m_lastTime) / m_frameRate;
                 currentTick = currentTick % m_numAnimFrames;
                 m_currentFrameID = (int)currentTick;
 
