@@ -787,7 +787,6 @@ namespace DXGraphics
         public bool isAnimFinished()
         {
             decimal curTime = DXTimer.GetCurrentMillisecondsDec();
-            decimal t = curTime - m_lastTime;
             // The animation counts as finished once the elapsed ticks reach the frame count. A
             // looping animation keeps wrapping in Update regardless of this check.
             decimal currentTick = (curTime - m_lastTime) / m_frameRate;
@@ -952,7 +951,6 @@ namespace DXGraphics
             {
                 int finalFrame;
                 decimal curTime = DXTimer.GetCurrentMillisecondsDec();
-                decimal t = curTime - m_lastTime;
                 // The frame index comes from elapsed time, not from a per-call counter, so skipped
                 // Update calls do not slow the animation down. Example: 130 ms elapsed at 25 ms
                 // per frame with 4 frames gives 5.2, then 1.2 after the modulo, so frame 1.
