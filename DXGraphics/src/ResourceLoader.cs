@@ -71,8 +71,7 @@ namespace DXGraphics
                 string s = ((string)en.Key).ToLowerInvariant();
                 if (s == id)
                 {
-                    MemoryStream s1 = new MemoryStream(((byte[])en.Value));
-                    return s1;
+                    return new MemoryStream(((byte[])en.Value));
                 }
             }
 
@@ -123,8 +122,7 @@ namespace DXGraphics
 
         public ShrunkImage LoadShrunkImage(string resourceID)
         {
-            Image i = LoadImage(resourceID);
-            return ShrunkImage.FromImage(i);
+            return ShrunkImage.FromImage(LoadImage(resourceID));
         }
 
 
