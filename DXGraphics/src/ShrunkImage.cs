@@ -112,9 +112,9 @@ namespace DXGraphics
             Bitmap finishedBitmap = new Bitmap(si.size.Width, si.size.Height);
             Graphics gfx = Graphics.FromImage(finishedBitmap);
 
-            Rectangle to = si.Dest;
-            Rectangle from = si.Source;
-            gfx.DrawImage(b, from, to, GraphicsUnit.Pixel);
+            Rectangle from = si.Dest;
+            Rectangle to = si.Source;
+            gfx.DrawImage(b, to, from, GraphicsUnit.Pixel);
             si.image = finishedBitmap;
 
             b.Dispose();
@@ -196,9 +196,9 @@ namespace DXGraphics
             Bitmap finishedBitmap = new Bitmap(si.size.Width, si.size.Height);
             Graphics gfx = Graphics.FromImage(finishedBitmap);
 
-            Rectangle to = si.Dest;
-            Rectangle from = si.Source;
-            gfx.DrawImage(b, from, to, GraphicsUnit.Pixel);
+            Rectangle from = si.Dest;
+            Rectangle to = si.Source;
+            gfx.DrawImage(b, to, from, GraphicsUnit.Pixel);
             si.image = finishedBitmap;
 
             b.Dispose();
