@@ -211,8 +211,8 @@ namespace DXGraphics
         {
             for (int i = yPos; i < yPos + lineHeight; i++)
             {
-                int xEnd = (xPos + i * lineWidth);
-                if (rgbValues[xEnd * 4 + 3] != 0) // if not the specified transparent colour
+                int pixel = (xPos + i * lineWidth);
+                if (rgbValues[pixel * 4 + 3] != 0) // if not the specified transparent colour
                 {
                     if (xPos == 0 && i == 0 || xPos == 153 && i == 499)	// & the first pixel isn't the transparent colour
                         continue;
@@ -228,8 +228,8 @@ namespace DXGraphics
         {
             for (int i = xPos; i < xPos + lineWidth; i++)
             {
-                int xEnd = (i + yPos * lineWidth);
-                if (rgbValues[xEnd * 4 + 3] != 0) // if not the specified transparent colour
+                int pixel = (i + yPos * lineWidth);
+                if (rgbValues[pixel * 4 + 3] != 0) // if not the specified transparent colour
                 {
 
                     if (i == 0 && yPos == 0 || i == 153 && yPos == 499)	// & the first pixel isn't the transparent colour
