@@ -184,9 +184,9 @@ namespace DXGraphics
                 BinaryReader br = new BinaryReader(fs1);
 
 
-                int num = br.ReadInt32();
+                int maskCount = br.ReadInt32();
 
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < maskCount; i++)
                 {
                     MaskImage m = new MaskImage();
                     int w = br.ReadInt32();
@@ -216,11 +216,11 @@ namespace DXGraphics
         public MaskImage getMask(int tagID, int spriteNo)
         {
 
-            int num = tagList[tagID] + spriteNo;
-            if (num >= UVData.UVAreaList.Count)
-                num = 0;
-            if (maskList != null && (maskList.Count > num))
-                return maskList[num];
+            int areaIndex = tagList[tagID] + spriteNo;
+            if (areaIndex >= UVData.UVAreaList.Count)
+                areaIndex = 0;
+            if (maskList != null && (maskList.Count > areaIndex))
+                return maskList[areaIndex];
             return (null);
 
         }
@@ -267,8 +267,8 @@ namespace DXGraphics
                 ref int width, ref int height)
         {
 
-            int num = tagList[spriteTag] + spriteTagOfset;
-            TextureAreaData t = UVData.UVAreaList[num];
+            int areaIndex = tagList[spriteTag] + spriteTagOfset;
+            TextureAreaData t = UVData.UVAreaList[areaIndex];
 
             width = t.width;
             height = t.height;
@@ -282,11 +282,11 @@ namespace DXGraphics
         {
             try
             {
-                int num = tagList[spriteTag] + spriteTagOfset;
-                if (num >= UVData.UVAreaList.Count)
-                    num = 0;
+                int areaIndex = tagList[spriteTag] + spriteTagOfset;
+                if (areaIndex >= UVData.UVAreaList.Count)
+                    areaIndex = 0;
 
-                TextureAreaData t = UVData.UVAreaList[num];
+                TextureAreaData t = UVData.UVAreaList[areaIndex];
 
                 sourceRect = new Rectangle(t.xOfset, t.yOfset, t.width, t.height);
                 cornerOffset = new PointF(t.xCorner, t.yCorner);
