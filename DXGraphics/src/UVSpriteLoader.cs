@@ -177,11 +177,11 @@ namespace DXGraphics
         {
             // load the Mask image.  There maybe not be one.
             string mskFile = filename.Replace(".uvx", ".msk");
-            FileStream fs1 = null;
+            FileStream fs = null;
             try
             {
-                fs1 = new FileStream(mskFile, FileMode.Open, FileAccess.Read);
-                BinaryReader br = new BinaryReader(fs1);
+                fs = new FileStream(mskFile, FileMode.Open, FileAccess.Read);
+                BinaryReader br = new BinaryReader(fs);
 
 
                 int maskCount = br.ReadInt32();
@@ -204,12 +204,12 @@ namespace DXGraphics
 
 
                 br.Close();
-                fs1.Close();
+                fs.Close();
             }
             catch (System.Exception)
             {
-                if (fs1 != null)
-                    fs1.Close();
+                if (fs != null)
+                    fs.Close();
             }
         }
 
