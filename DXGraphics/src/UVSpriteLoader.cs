@@ -164,9 +164,9 @@ namespace DXGraphics
 
             public bool test(int x, int y)
             {
-                int ypos = x / 8 + y * width;
+                int offset = x / 8 + y * width;
 
-                if ((data[ypos] & (byte)(1 << (x & 7))) != 0)
+                if ((data[offset] & (byte)(1 << (x & 7))) != 0)
                     return true;
                 else
                     return false;
