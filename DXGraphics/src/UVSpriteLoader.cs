@@ -153,8 +153,7 @@ namespace DXGraphics
             {
                 width = w;
                 height = h;
-                int s = width * h ;
-                data = new byte[s];
+                data = new byte[width * h];
             }
 
             public void setData(int offset, byte newData)
@@ -196,8 +195,7 @@ namespace DXGraphics
                     int s = w * h ;
                     for (int j = 0; j < s; j++)
                     {
-                        byte val = br.ReadByte();
-                        m.setData(j, val);
+                        m.setData(j, br.ReadByte());
                     }
                     maskList.Add(m);
                 }
