@@ -90,7 +90,7 @@ namespace DXGraphics
         public void BuildTagList()
         {
             int taglistPtr = 0;
-            int num = 1;
+            int nextTag = 1;
 
             // clear the tag list
             for (int dp = 0; dp < 1000; dp++)
@@ -103,7 +103,7 @@ namespace DXGraphics
                 if (!string.IsNullOrEmpty(t.tagString))
                 {
 
-                    tagList[num++] = taglistPtr;
+                    tagList[nextTag++] = taglistPtr;
                 }
                 taglistPtr++;
             }
@@ -116,8 +116,8 @@ namespace DXGraphics
                 ref float Tu1, ref float Tv1, ref float Tu2, ref float Tv2)
         {
 
-            int num = tagList[spriteTag] + spriteTagOfset;
-            TextureAreaDataOriginal t = (TextureAreaDataOriginal)UVData.UVAreaList[num];
+            int areaIndex = tagList[spriteTag] + spriteTagOfset;
+            TextureAreaDataOriginal t = (TextureAreaDataOriginal)UVData.UVAreaList[areaIndex];
 
             width = t.width;
             height = t.height;
@@ -130,11 +130,11 @@ namespace DXGraphics
             )
         {
 
-            int num = tagList[spriteTag] + spriteTagOfset;
-            if (num >= UVData.UVAreaList.Count)
-                num = 0;
+            int areaIndex = tagList[spriteTag] + spriteTagOfset;
+            if (areaIndex >= UVData.UVAreaList.Count)
+                areaIndex = 0;
 
-            TextureAreaDataOriginal t = (TextureAreaDataOriginal)UVData.UVAreaList[num];
+            TextureAreaDataOriginal t = (TextureAreaDataOriginal)UVData.UVAreaList[areaIndex];
 
             sourceRect = new Rectangle(t.xOfset, t.yOfset, t.width, t.height);
         }
