@@ -113,14 +113,14 @@ namespace StatTracking
 	
 		public Report_CastleViews() : base()
 		{
-			ReportType(1);
+			ReportType(ReportTypeID.CASTLE_VIEWS);
 		}
 		/// <summary>
 		/// Throws if value is null or not a boxed bool, because the cast unboxes directly.
 		/// </summary>
 		public Report_CastleViews(object value) : base()
 		{
-			ReportType(1);
+			ReportType(ReportTypeID.CASTLE_VIEWS);
 			if ((bool)value) {
 				_HasViewedVillage = true;
 			}
@@ -205,7 +205,7 @@ namespace StatTracking
 		
 		public Report_AttackReportViews() : base()
 		{
-			ReportType(2);
+			ReportType(ReportTypeID.ATTACK_REPORT_VIEWS);
 		}
 		public override bool Trigger(int type, object value, DateTime triggerTime)
 		{
@@ -259,7 +259,7 @@ namespace StatTracking
 		
 		public Report_TotalCardUsage() : base()
 		{
-			ReportType(3);
+			ReportType(ReportTypeID.CARD_USAGE);
 		}
 		public override bool Trigger(int type, object value, DateTime triggerTime)
 		{
@@ -292,7 +292,7 @@ namespace StatTracking
 		
 		public Report_Personal_Diplomacy() : base()
 		{
-			ReportType(5);
+			ReportType(ReportTypeID.PERSONAL_DIPLOMACY);
 		}
 		public override bool Trigger(int type, object value, DateTime triggerTime)
 		{
@@ -324,7 +324,7 @@ namespace StatTracking
 		
 		public Report_Advanced_Trading() : base()
 		{
-			ReportType(4);
+			ReportType(ReportTypeID.ADVANCED_TRADING);
 		}
 		public override bool Trigger(int type, object value, DateTime triggerTime)
 		{
@@ -374,7 +374,7 @@ namespace StatTracking
 		
 		public Report_Tutorial_Behaviour(object followOn) : base()
 		{
-			ReportType(6);
+			ReportType(ReportTypeID.TUTORIAL_BEHAVIOUR);
 			// Any non-null argument turns on timing, even a boxed false.
 			if(followOn != null) {
 				_FollowOn = true;
