@@ -893,7 +893,7 @@ namespace StatTracking
 	}
 	
 	/// <summary>
-	/// Sent is declared but no report shown here ever sets it.
+	/// No report sets Sent itself; StatTrackingClient sets it once a report's data is taken for a batch.
 	/// </summary>
 	public class ReportStateID
 	{
