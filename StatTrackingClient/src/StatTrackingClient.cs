@@ -184,7 +184,7 @@ namespace StatTracking
 					foreach (IReport r in _ActiveReports)
 					{
 						// we are only interested in activated reports
-						if (r.State() == 0) // and this is an ACTIVE report!
+						if (r.State() == ReportStateID.Active) // and this is an ACTIVE report!
 						{
 							r.SetTriggerState(trigType, active);
 						}
@@ -200,7 +200,7 @@ namespace StatTracking
 					foreach (IReport r in _ActiveReports)
 					{
 						// we are only interested in activated reports
-						if (r.State() == 0 && r.ReportType() == repType) // and this is an ACTIVE report!
+						if (r.State() == ReportStateID.Active && r.ReportType() == repType) // and this is an ACTIVE report!
 						{
 							r.SetTriggerState(trigType, active);
 						}
