@@ -97,7 +97,7 @@ namespace StatTracking
 			// Unknown type numbers return null, and AddReport drops them.
 			switch (type)
 			{
-				case 1:
+				case ReportTypeID.CASTLE_VIEWS:
 					// Type 1 uses the parameterless constructor when there is no data; the other
 					// types ignore a null check.
 					if (data != null) {
@@ -106,46 +106,46 @@ namespace StatTracking
 						newReport = new Report_CastleViews();
 					}
 					break;
-				case 2:
+				case ReportTypeID.ATTACK_REPORT_VIEWS:
 					newReport = new Report_AttackReportViews();
 					break;
-				case 3:
+				case ReportTypeID.CARD_USAGE:
 					newReport = new Report_TotalCardUsage();
 					break;
-				case 4:
+				case ReportTypeID.ADVANCED_TRADING:
 					newReport = new Report_Advanced_Trading();
 					break;
-				case 5:
+				case ReportTypeID.PERSONAL_DIPLOMACY:
 					newReport = new Report_Personal_Diplomacy();
 					break;
-				case 6:
+				case ReportTypeID.TUTORIAL_BEHAVIOUR:
 					newReport = new Report_Tutorial_Behaviour(data);
 					break;
-				case 7:
+				case ReportTypeID.CARD_PLAYED_IMMEDIATELY:
 					newReport = new Report_Play_Card_Immediately();
 					break;
-				case 8:
+				case ReportTypeID.CARD_SEARCH_USED:
 					newReport = new Report_Card_Search_Used();
 					break;
-				case 9:
+				case ReportTypeID.RECENT_FILTER_USED:
 					newReport = new Report_Recent_Filter_Used();
 					break;
-				case 10:
+				case ReportTypeID.CARD_POINT_WARNING:
 					newReport = new Report_Insufficient_CP();
 					break;
-				case 14:
+				case ReportTypeID.RANDOM_AVATAR:
 					newReport = new Report_Random_Avatar();
 					break;
-				case 15:
+				case ReportTypeID.PREMIUM_ADVERT:
 					newReport = new Report_Premium_Advert();
 					break;
-				case 16:
+				case ReportTypeID.TAB_USAGE_IN_VILLAGE:
 					newReport = new Report_Village_Tab_Press();
 					break;
-				case 17:
+				case ReportTypeID.TOGGLE_WHITE_TEXTBOX:
 					newReport = new Report_Toggle_White_TextBox();
 					break;
-				case 18:
+				case ReportTypeID.FACEBOOK_SHARE_USED:
 					newReport = new Report_FacebookShare();
 					break;
 				default:
