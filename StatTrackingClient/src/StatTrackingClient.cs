@@ -302,13 +302,13 @@ namespace StatTracking
 		public void GetActiveReportsCallback(IAsyncResult AResult)
 		{
 			try {
-				Delegate_GetActiveReportTypes a = (Delegate_GetActiveReportTypes)((AsyncResult)AResult).AsyncDelegate;
-				List<int> b = a.EndInvoke(AResult);
+				Delegate_GetActiveReportTypes d = (Delegate_GetActiveReportTypes)((AsyncResult)AResult).AsyncDelegate;
+				List<int> reportTypes = d.EndInvoke(AResult);
 				// Reports are only built from this reply when none are active yet, so a repeated
 				// reply keeps the existing set rather than adding duplicates.
 				if (_ActiveReports == null || _ActiveReports.Count == 0)
 				{
-					foreach (int type in b)
+					foreach (int type in reportTypes)
 					{
 						AddReport(type, null);
 					}
@@ -333,8 +333,8 @@ namespace StatTracking
 		public void StoreReportBatchCallback(IAsyncResult AResult)
 		{
 			try {
-				Delegate_StoreReportBatch a = (Delegate_StoreReportBatch)((AsyncResult)AResult).AsyncDelegate;
-				a.EndInvoke(AResult);
+				Delegate_StoreReportBatch d = (Delegate_StoreReportBatch)((AsyncResult)AResult).AsyncDelegate;
+				d.EndInvoke(AResult);
 				// The pending flag is cleared only when EndInvoke succeeds.
 				_CallbackPending = false;
 			} catch (Exception)
