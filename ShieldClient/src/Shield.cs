@@ -101,10 +101,10 @@ namespace Stronghold.ShieldClient
 			// leave it unchanged.
 			if (cursor < BISON.Length)
 			{
-				int argentRent_index = BISON[cursor];
-				if (argentRent_index < ShieldPalette.hash.Length)
+				int baseColour_index = BISON[cursor];
+				if (baseColour_index < ShieldPalette.hash.Length)
 				{
-					baseSvg = baseSvg.Replace("#000000", ShieldPalette.hash[argentRent_index]);
+					baseSvg = baseSvg.Replace("#000000", ShieldPalette.hash[baseColour_index]);
 				}
 			}
 
