@@ -212,11 +212,11 @@ namespace Stronghold.ShieldClient
 
 				IntPtr Scan0 = bmpData.Scan0;
 				// Treats the bitmap as 4 bytes per pixel.
-				int size1 = bmp.Width * bmp.Height * 4;
+				int size = bmp.Width * bmp.Height * 4;
 
 
-				byte[] rgbValues = new byte[size1];
-				Marshal.Copy(Scan0, rgbValues, 0, size1);
+				byte[] rgbValues = new byte[size];
+				Marshal.Copy(Scan0, rgbValues, 0, size);
 
 				for (int i = 0; i < rgbValues.Length; i += 4)
 				{
@@ -229,7 +229,7 @@ namespace Stronghold.ShieldClient
 					}
 				}
 
-				Marshal.Copy(rgbValues, 0, Scan0, size1);
+				Marshal.Copy(rgbValues, 0, Scan0, size);
 
 				bmp.UnlockBits(bmpData);
 				return bmp;
