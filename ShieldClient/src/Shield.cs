@@ -197,13 +197,13 @@ namespace Stronghold.ShieldClient
 
 				Document = Svg.SvgDocument.Open(XML);
 				Document.Transforms = new Svg.Transforms.SvgTransformCollection();
-				float scaleX = (float)width / (float)bmapWidth;
-				float scaleY = (float)height / (float)bmpHeight;
+				float scaleX = (float)width / bmapWidth;
+				float scaleY = (float)height / bmpHeight;
 
 
 				Document.Transforms.Add(new Svg.Transforms.SvgScale(scaleX, scaleY));
-				Document.Width = new Svg.SvgUnit(Document.Width.Type, (float)bmapWidth);
-				Document.Height = new Svg.SvgUnit(Document.Height.Type, (float)bmpHeight);
+				Document.Width = new Svg.SvgUnit(Document.Width.Type, bmapWidth);
+				Document.Height = new Svg.SvgUnit(Document.Height.Type, bmpHeight);
 
 				Bitmap bmp = Document.Draw();
 
@@ -263,13 +263,13 @@ namespace Stronghold.ShieldClient
 					return null;
 				}
 				DummyDocument.Transforms = new Svg.Transforms.SvgTransformCollection();
-				float scaleX = (float)width / (float)bmapWidth;
-				float scaleY = (float)height / (float)bmpHeight;
+				float scaleX = (float)width / bmapWidth;
+				float scaleY = (float)height / bmpHeight;
 
 
 				DummyDocument.Transforms.Add(new Svg.Transforms.SvgScale(scaleX, scaleY));
-				DummyDocument.Width = new Svg.SvgUnit(DummyDocument.Width.Type, (float)bmapWidth);
-				DummyDocument.Height = new Svg.SvgUnit(DummyDocument.Height.Type, (float)bmpHeight);
+				DummyDocument.Width = new Svg.SvgUnit(DummyDocument.Width.Type, bmapWidth);
+				DummyDocument.Height = new Svg.SvgUnit(DummyDocument.Height.Type, bmpHeight);
 
 				Bitmap bmp = DummyDocument.Draw();
 				return bmp;
