@@ -271,8 +271,7 @@ namespace Stronghold.ShieldClient
 				DummyDocument.Width = new Svg.SvgUnit(DummyDocument.Width.Type, bmapWidth);
 				DummyDocument.Height = new Svg.SvgUnit(DummyDocument.Height.Type, bmpHeight);
 
-				Bitmap bmp = DummyDocument.Draw();
-				return bmp;
+				return DummyDocument.Draw();
 			}catch(Exception ex)
 			{
 				return null;
