@@ -31,7 +31,7 @@ namespace CompressedSink
         public static int realDataReceived = 0;
         public static int packetsSent = 0;
         public static int packetsReceived = 0;
-        private static CompressionHelper encryptionHelper = new CompressionHelper();
+        private static CompressionHelper compressionHelper = new CompressionHelper();
 
         #region Methods
 
@@ -43,7 +43,7 @@ namespace CompressedSink
 
             //Strip out useless sections of the stream first and update the
             //headers accordingly.
-            stream = encryptionHelper.StripStream(stream, true);
+            stream = compressionHelper.StripStream(stream, true);
             Interlocked.Add(ref realDataSent, (int)stream.Length);
         }
 
@@ -59,14 +59,14 @@ namespace CompressedSink
             //Decompress the stream if it is compressed.
             if (headers["Compd"] != null)
             {
-                stream = encryptionHelper.Decompress(stream);
+                stream = compressionHelper.Decompress(stream);
             }
             Interlocked.Add(ref midDataReceived, (int)stream.Length);
 
             //Reconstruct the stream if it has been stripped.
             if (headers["Compd2"] != null)
             {
-                stream = encryptionHelper.RebuildStream(stream, false);
+                stream = compressionHelper.RebuildStream(stream, false);
             }
             Interlocked.Add(ref realDataReceived, (int)stream.Length);
 
