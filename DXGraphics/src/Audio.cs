@@ -344,11 +344,11 @@ namespace DXGraphics
                             List<string> validParts = new List<string>();
                             foreach (string val in parts)
                             {
-                                int numNum = 0;
+                                int digit = 0;
                                 // Single-character tokens are kept only if they are digits, so a
                                 // stray one-letter token is dropped while a volume such as 5
                                 // survives. Empty tokens from repeated separators are dropped too.
-                                if ((val.Length > 1) || ((val.Length == 1) && (int.TryParse(val, out numNum))))
+                                if ((val.Length > 1) || ((val.Length == 1) && (int.TryParse(val, out digit))))
                                 {
                                     validParts.Add(val);
                                 }
@@ -368,7 +368,7 @@ namespace DXGraphics
                                             // A non-numeric percentage throws, which ends loading
                                             // through the outer catch and leaves later lines
                                             // unread.
-                                            tempVG.volume = ((float)Convert.ToInt32(validParts[1]) / 100f);
+                                            tempVG.volume = (Convert.ToInt32(validParts[1]) / 100f);
                                             volumeGroupsDictionary[tempVG.tag] = tempVG;
                                         }
                                         break;
@@ -388,7 +388,7 @@ namespace DXGraphics
 
                                                 if (validParts.Count >= 4)
                                                 {
-                                                    tempST.volume = ((float)Convert.ToInt32(validParts[3]) / 100f);
+                                                    tempST.volume = (Convert.ToInt32(validParts[3]) / 100f);
                                                 }
                                             }
                                             soundTagsDictionary[tempST.tag] = tempST;
@@ -405,30 +405,30 @@ namespace DXGraphics
                                             AUDIO_Sound tempS = new AUDIO_Sound();
                                             tempS.tag = validParts[0].ToLowerInvariant();
 
-                                            string temp = validParts[1].ToLowerInvariant();
-                                            if ((temp.Contains(".wav")) || (temp.Contains(".mp3")))
+                                            string fileOrTag = validParts[1].ToLowerInvariant();
+                                            if ((fileOrTag.Contains(".wav")) || (fileOrTag.Contains(".mp3")))
                                             {
-                                                tempS.filename = temp;
+                                                tempS.filename = fileOrTag;
                                                 if (validParts.Count >= 3)
                                                 {
                                                     tempS.volumegroup = validParts[2].ToLowerInvariant();
 
                                                     if (validParts.Count >= 4)
                                                     {
-                                                        tempS.volume = ((float)Convert.ToInt32(validParts[3]) / 100f);
+                                                        tempS.volume = (Convert.ToInt32(validParts[3]) / 100f);
                                                     }
                                                 }
                                             }
                                             else
                                             {
-                                                tempS.soundtag = temp;
+                                                tempS.soundtag = fileOrTag;
 
                                                 // A sound that refers to a tag takes only a
                                                 // percentage as its third token; a fourth token is
                                                 // ignored.
                                                 if (validParts.Count == 3)
                                                 {
-                                                    tempS.volume = ((float)Convert.ToInt32(validParts[2]) / 100f);
+                                                    tempS.volume = (Convert.ToInt32(validParts[2]) / 100f);
                                                 }
                                             }
                                             soundsDictionary[tempS.tag] = tempS;
@@ -558,17 +558,17 @@ namespace DXGraphics
             // ambient channel, all others the effects channel.
             if ((tag.ToLowerInvariant() == "volumeonly_rank") || (tag.ToLowerInvariant() == "volumeonly_battle"))
             {
-                MP3Data data = (MP3Data)mp3Data[Audio.MP3_SFX];
+                MP3Data data = mp3Data[Audio.MP3_SFX];
                 volume *= data.masterMP3Volume;
             }
             else if (tag.ToLowerInvariant() == "volumeonly_environment")
             {
-                MP3Data data = (MP3Data)mp3Data[Audio.MP3_ENVIRONMENT];
+                MP3Data data = mp3Data[Audio.MP3_ENVIRONMENT];
                 volume *= data.masterMP3Volume;
             }
             else
             {
-                MP3Data data = (MP3Data)mp3Data[Audio.MP3_SFX];
+                MP3Data data = mp3Data[Audio.MP3_SFX];
                 volume *= data.masterMP3Volume;
             }
 
@@ -646,9 +646,7 @@ namespace DXGraphics
                 {
                     stream = sfxLoader.LoadSFXMP3(resourceBaseFilename);
                 }
-                AudioSample audioStream = new AudioSample(stream, isWav);
-
-                return (audioStream);
+                return new AudioSample(stream, isWav);
             }
             catch (Exception) { }
             return null;
@@ -669,9 +667,7 @@ namespace DXGraphics
 
                 MemoryStream ms = new MemoryStream(buffer);
 
-                AudioSample audioStream = new AudioSample(ms, filename.ToLower().Contains(".wav"));
-
-                return (audioStream);
+                return new AudioSample(ms, filename.ToLower().Contains(".wav"));
             }
             catch (Exception) { }
             return null;
@@ -698,7 +694,7 @@ namespace DXGraphics
             // without a range check.
             if ((soundCreated) && (channel < mp3Data.Length))
             {
-                MP3Data data = (MP3Data)mp3Data[channel];
+                MP3Data data = mp3Data[channel];
                 if (data.mp3Stream != null)
                 {
                     stopMp3(channel);
@@ -732,7 +728,7 @@ namespace DXGraphics
 
         public void setSFXMasterVolume(float masterVolume)
         {
-            MP3Data data = (MP3Data)mp3Data[MP3_SFX];
+            MP3Data data = mp3Data[MP3_SFX];
             // The effects master also scales every effect still playing, which is recomputed from
             // its remembered tag.
             if (data.masterMP3Volume != masterVolume)
@@ -750,7 +746,7 @@ namespace DXGraphics
 
         public void setEnvironmentalMasterVolume(float masterVolume)
         {
-            MP3Data data = (MP3Data)mp3Data[MP3_ENVIRONMENT];
+            MP3Data data = mp3Data[MP3_ENVIRONMENT];
             if (data.masterMP3Volume != masterVolume)
             {
                 setMP3MasterVolume(masterVolume, MP3_ENVIRONMENT);
@@ -759,13 +755,13 @@ namespace DXGraphics
 
         public float getMP3Volume(int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             return data.masterMP3Volume;
         }
 
         public float getCurrentMP3Volume(int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             if (data.mp3Stream != null)
             {
                 return data.mp3Stream.Volume;
@@ -776,7 +772,7 @@ namespace DXGraphics
 
         public void setCurrentMP3Volume(float volume, int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             if (data.mp3Stream != null)
             {
                 // Sets the stream volume directly without changing currentMp3Volume, so a later
@@ -787,12 +783,12 @@ namespace DXGraphics
 
         public void setMP3MasterVolume(float masterVolume, int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
 
             data.masterMP3Volume = masterVolume;
             if (isMP3Playing(channel) || isMP3Paused(channel))
             {
-                data=(MP3Data)mp3Data[channel];
+                data=mp3Data[channel];
                 data.mp3Stream.Volume = data.currentMp3Volume * data.masterMP3Volume;
             }
         }
@@ -801,7 +797,7 @@ namespace DXGraphics
         {
             if ((soundCreated) && (channel < mp3Data.Length))
             {
-                MP3Data data = (MP3Data)mp3Data[channel];
+                MP3Data data = mp3Data[channel];
                 if ((data.mp3Stream != null)&&(data.mp3Stream.Position<data.mp3Stream.Length))
                 {
                     return true;
@@ -812,7 +808,7 @@ namespace DXGraphics
 
         public void stopMp3(int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             if (data.mp3Stream != null)
             {
                 mixer.RemoveInputStream(data.mp3Stream);
@@ -827,7 +823,7 @@ namespace DXGraphics
         /// </summary>
         public void pauseMp3(int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             if ((data.mp3Stream != null)&&(!data.mp3Paused))
             {
                 data.mp3Paused = true;
@@ -838,7 +834,7 @@ namespace DXGraphics
 
         public void resumeMp3(int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             if (data.mp3Paused)
             {
                 if (data.mp3Stream != null)
@@ -851,7 +847,7 @@ namespace DXGraphics
 
         public bool isMP3Paused(int channel)
         {
-            MP3Data data = (MP3Data)mp3Data[channel];
+            MP3Data data = mp3Data[channel];
             if ((data.mp3Stream != null)&&(data.mp3Paused))
             {
                 return true;
@@ -1016,8 +1012,6 @@ namespace DXGraphics
 
             System.Drawing.Graphics sourceImageGraphics = System.Drawing.Graphics.FromImage(sourceImage);
 
-            int sourceImageWidth = sourceImage.Width;
-            int sourceImageHeight = sourceImage.Height;
             ArrayList spriteList = uvLoader.getSpriteList();
 
             List<System.Drawing.Image> images = new List<System.Drawing.Image>();
@@ -1025,16 +1019,15 @@ namespace DXGraphics
             //copy each frame
             foreach (TextureAreaDataOriginal tad in spriteList)
             {
-                System.Drawing.Bitmap tmp = new System.Drawing.Bitmap(tad.width, tad.height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(tmp);
+                System.Drawing.Bitmap frame = new System.Drawing.Bitmap(tad.width, tad.height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(frame);
 
                 System.Drawing.Rectangle cropBounds = new System.Drawing.Rectangle(tad.xOfset, tad.yOfset, tad.width, tad.height);
                 System.Drawing.Rectangle destBounds = new System.Drawing.Rectangle(0, 0, tad.width, tad.height);
                 g.DrawImage(sourceImage, destBounds, cropBounds, System.Drawing.GraphicsUnit.Pixel);
 
                 g.Dispose();
-                System.Drawing.Image imgsave = tmp;
-                images.Add(imgsave);
+                images.Add(frame);
             }
 
             sourceImageGraphics.Dispose();
@@ -1056,8 +1049,6 @@ namespace DXGraphics
 
             System.Drawing.Graphics sourceImageGraphics = System.Drawing.Graphics.FromImage(sourceImageBitmap);
 
-            int sourceImageWidth = sourceImageBitmap.Width;
-            int sourceImageHeight = sourceImageBitmap.Height;
             ArrayList spriteList = uvLoader.getSpriteList();
 
             List<System.Drawing.Image> images = new List<System.Drawing.Image>();
@@ -1065,16 +1056,15 @@ namespace DXGraphics
             //copy each frame
             foreach (TextureAreaDataOriginal tad in spriteList)
             {
-                System.Drawing.Bitmap tmp = new System.Drawing.Bitmap(tad.width, tad.height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(tmp);
+                System.Drawing.Bitmap frame = new System.Drawing.Bitmap(tad.width, tad.height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(frame);
 
                 System.Drawing.Rectangle cropBounds = new System.Drawing.Rectangle(tad.xOfset, tad.yOfset, tad.width, tad.height);
                 System.Drawing.Rectangle destBounds = new System.Drawing.Rectangle(0, 0, tad.width, tad.height);
                 g.DrawImage(sourceImageBitmap, destBounds, cropBounds, System.Drawing.GraphicsUnit.Pixel);
 
                 g.Dispose();
-                System.Drawing.Image imgsave = tmp;
-                images.Add(imgsave);
+                images.Add(frame);
             }
 
             sourceImageGraphics.Dispose();

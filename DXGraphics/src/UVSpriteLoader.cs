@@ -153,8 +153,7 @@ namespace DXGraphics
             {
                 width = w;
                 height = h;
-                int s = width * h ;
-                data = new byte[s];
+                data = new byte[width * h];
             }
 
             public void setData(int offset, byte newData)
@@ -164,9 +163,9 @@ namespace DXGraphics
 
             public bool test(int x, int y)
             {
-                int ypos = x / 8 + y * width;
+                int offset = x / 8 + y * width;
 
-                if ((data[ypos] & (byte)(1 << (x & 7))) != 0)
+                if ((data[offset] & (byte)(1 << (x & 7))) != 0)
                     return true;
                 else
                     return false;
@@ -177,16 +176,16 @@ namespace DXGraphics
         {
             // load the Mask image.  There maybe not be one.
             string mskFile = filename.Replace(".uvx", ".msk");
-            FileStream fs1 = null;
+            FileStream fs = null;
             try
             {
-                fs1 = new FileStream(mskFile, FileMode.Open, FileAccess.Read);
-                BinaryReader br = new BinaryReader(fs1);
+                fs = new FileStream(mskFile, FileMode.Open, FileAccess.Read);
+                BinaryReader br = new BinaryReader(fs);
 
 
-                int num = br.ReadInt32();
+                int maskCount = br.ReadInt32();
 
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < maskCount; i++)
                 {
                     MaskImage m = new MaskImage();
                     int w = br.ReadInt32();
@@ -196,31 +195,30 @@ namespace DXGraphics
                     int s = w * h ;
                     for (int j = 0; j < s; j++)
                     {
-                        byte val = br.ReadByte();
-                        m.setData(j, val);
+                        m.setData(j, br.ReadByte());
                     }
                     maskList.Add(m);
                 }
 
 
                 br.Close();
-                fs1.Close();
+                fs.Close();
             }
             catch (System.Exception)
             {
-                if (fs1 != null)
-                    fs1.Close();
+                if (fs != null)
+                    fs.Close();
             }
         }
 
         public MaskImage getMask(int tagID, int spriteNo)
         {
 
-            int num = tagList[tagID] + spriteNo;
-            if (num >= UVData.UVAreaList.Count)
-                num = 0;
-            if (maskList != null && (maskList.Count > num))
-                return maskList[num];
+            int areaIndex = tagList[tagID] + spriteNo;
+            if (areaIndex >= UVData.UVAreaList.Count)
+                areaIndex = 0;
+            if (maskList != null && (maskList.Count > areaIndex))
+                return maskList[areaIndex];
             return (null);
 
         }
@@ -267,8 +265,8 @@ namespace DXGraphics
                 ref int width, ref int height)
         {
 
-            int num = tagList[spriteTag] + spriteTagOfset;
-            TextureAreaData t = UVData.UVAreaList[num];
+            int areaIndex = tagList[spriteTag] + spriteTagOfset;
+            TextureAreaData t = UVData.UVAreaList[areaIndex];
 
             width = t.width;
             height = t.height;
@@ -282,11 +280,11 @@ namespace DXGraphics
         {
             try
             {
-                int num = tagList[spriteTag] + spriteTagOfset;
-                if (num >= UVData.UVAreaList.Count)
-                    num = 0;
+                int areaIndex = tagList[spriteTag] + spriteTagOfset;
+                if (areaIndex >= UVData.UVAreaList.Count)
+                    areaIndex = 0;
 
-                TextureAreaData t = UVData.UVAreaList[num];
+                TextureAreaData t = UVData.UVAreaList[areaIndex];
 
                 sourceRect = new Rectangle(t.xOfset, t.yOfset, t.width, t.height);
                 cornerOffset = new PointF(t.xCorner, t.yCorner);

@@ -101,10 +101,10 @@ namespace Stronghold.ShieldClient
 			// leave it unchanged.
 			if (cursor < BISON.Length)
 			{
-				int argentRent_index = BISON[cursor];
-				if (argentRent_index < ShieldPalette.hash.Length)
+				int baseColour_index = BISON[cursor];
+				if (baseColour_index < ShieldPalette.hash.Length)
 				{
-					baseSvg = baseSvg.Replace("#000000", ShieldPalette.hash[argentRent_index]);
+					baseSvg = baseSvg.Replace("#000000", ShieldPalette.hash[baseColour_index]);
 				}
 			}
 
@@ -197,13 +197,13 @@ namespace Stronghold.ShieldClient
 
 				Document = Svg.SvgDocument.Open(XML);
 				Document.Transforms = new Svg.Transforms.SvgTransformCollection();
-				float scaleX = (float)width / (float)bmapWidth;
-				float scaleY = (float)height / (float)bmpHeight;
+				float scaleX = (float)width / bmapWidth;
+				float scaleY = (float)height / bmpHeight;
 
 
 				Document.Transforms.Add(new Svg.Transforms.SvgScale(scaleX, scaleY));
-				Document.Width = new Svg.SvgUnit(Document.Width.Type, (float)bmapWidth);
-				Document.Height = new Svg.SvgUnit(Document.Height.Type, (float)bmpHeight);
+				Document.Width = new Svg.SvgUnit(Document.Width.Type, bmapWidth);
+				Document.Height = new Svg.SvgUnit(Document.Height.Type, bmpHeight);
 
 				Bitmap bmp = Document.Draw();
 
@@ -212,11 +212,11 @@ namespace Stronghold.ShieldClient
 
 				IntPtr Scan0 = bmpData.Scan0;
 				// Treats the bitmap as 4 bytes per pixel.
-				int size1 = bmp.Width * bmp.Height * 4;
+				int size = bmp.Width * bmp.Height * 4;
 
 
-				byte[] rgbValues = new byte[size1];
-				Marshal.Copy(Scan0, rgbValues, 0, size1);
+				byte[] rgbValues = new byte[size];
+				Marshal.Copy(Scan0, rgbValues, 0, size);
 
 				for (int i = 0; i < rgbValues.Length; i += 4)
 				{
@@ -229,7 +229,7 @@ namespace Stronghold.ShieldClient
 					}
 				}
 
-				Marshal.Copy(rgbValues, 0, Scan0, size1);
+				Marshal.Copy(rgbValues, 0, Scan0, size);
 
 				bmp.UnlockBits(bmpData);
 				return bmp;
@@ -263,16 +263,15 @@ namespace Stronghold.ShieldClient
 					return null;
 				}
 				DummyDocument.Transforms = new Svg.Transforms.SvgTransformCollection();
-				float scaleX = (float)width / (float)bmapWidth;
-				float scaleY = (float)height / (float)bmpHeight;
+				float scaleX = (float)width / bmapWidth;
+				float scaleY = (float)height / bmpHeight;
 
 
 				DummyDocument.Transforms.Add(new Svg.Transforms.SvgScale(scaleX, scaleY));
-				DummyDocument.Width = new Svg.SvgUnit(DummyDocument.Width.Type, (float)bmapWidth);
-				DummyDocument.Height = new Svg.SvgUnit(DummyDocument.Height.Type, (float)bmpHeight);
+				DummyDocument.Width = new Svg.SvgUnit(DummyDocument.Width.Type, bmapWidth);
+				DummyDocument.Height = new Svg.SvgUnit(DummyDocument.Height.Type, bmpHeight);
 
-				Bitmap bmp = DummyDocument.Draw();
-				return bmp;
+				return DummyDocument.Draw();
 			}catch(Exception ex)
 			{
 				return null;
